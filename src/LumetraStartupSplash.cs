@@ -80,7 +80,7 @@ namespace Lumetra_workspace
         }
 
         /// <summary>Fade out, close the splash, then run <paramref name="afterClose"/> (on splash invoke thread).</summary>
-        internal void Complete(Action afterClose)
+        internal void Complete(Action afterClose = null)
         {
             CloseSplash(afterClose, fade: true);
         }

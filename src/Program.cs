@@ -36,7 +36,7 @@ namespace Lumetra_workspace
             CleanupOldLogs();
         }
 
-        internal static void WriteInfo(string eventName, string details)
+        internal static void WriteInfo(string eventName, string details = null)
         {
             Write("INFO", eventName, details);
         }
