@@ -156,9 +156,9 @@ namespace Lumetra_workspace
             if (documentLoader == null || documentLoader.Header == null) return;
             // The header default bands are used only when present. Otherwise automatic choices
             // fill red, green and blue.
-            int[] choices = headerRgb && HasHeaderRgbBandValues(documentLoader.Header)
+            int[] choices = headerRgb && LumetraRgbBandSelector.HasHeaderBands(documentLoader.Header)
                 ? new[] { documentLoader.Header.DefaultBands[0], documentLoader.Header.DefaultBands[1], documentLoader.Header.DefaultBands[2] }
-                : GetAutoRgbBands(documentLoader.Header);
+                : LumetraRgbBandSelector.GetAutoBands(documentLoader.Header);
             var state = GetLumetraState(kind);
             state.RedBand = choices[0]; state.GreenBand = choices[1]; state.BlueBand = choices[2];
             state.RgbRedBand = choices[0]; state.RgbGreenBand = choices[1]; state.RgbBlueBand = choices[2];

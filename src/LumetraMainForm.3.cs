@@ -80,6 +80,23 @@ namespace Lumetra_workspace
             return target;
         }
 
+        /// <summary>
+        /// Copies every display setting into the existing target, so the session's own settings
+        /// objects stay in place. A new DisplaySettings as source resets the target to defaults.
+        /// </summary>
+        internal static void CopyDisplaySettings(DisplaySettings source, DisplaySettings target)
+        {
+            target.StretchMode = source.StretchMode;
+            target.LowPercentile = source.LowPercentile;
+            target.HighPercentile = source.HighPercentile;
+            target.Brightness = source.Brightness;
+            target.Contrast = source.Contrast;
+            target.Gamma = source.Gamma;
+            target.ColorMap = source.ColorMap;
+            target.InvertColorMap = source.InvertColorMap;
+            target.GridOverlay = source.GridOverlay;
+        }
+
         void PublishLumetraCalibrationReferenceState()
         {
             lumetraShell?.SetCalibrationReferenceState(

@@ -348,6 +348,22 @@ namespace Lumetra_workspace
         }
 
         /// <summary>
+        /// Copies a ROI record with its own vertex list. A null ROI gives null.
+        /// </summary>
+        private static RoiItem CloneRoi(RoiItem roi)
+        {
+            if (roi == null) return null;
+            return new RoiItem
+            {
+                Type = roi.Type,
+                ImageRect = roi.ImageRect,
+                DisplayColor = roi.DisplayColor,
+                ValidPixelCount = roi.ValidPixelCount,
+                Vertices = new List<Point>(roi.Vertices)
+            };
+        }
+
+        /// <summary>
         /// Builds one display row per color result. When a result has no matching ROI, its row
         /// shows a white swatch, a rectangle label and a pixel count of 0.
         /// </summary>
@@ -697,7 +713,7 @@ namespace Lumetra_workspace
                 SaveLumetraClassificationEnviAsync();
                 return;
             }
-            if (e.ExportKind == ExportKind.DisplayImage)
+            if (e.ExportKind == ExportKind.Image)
                 SaveLumetraRenderedImage(e.DocumentKind);
         }
 
@@ -877,6 +893,325 @@ namespace Lumetra_workspace
                         MessageBoxIcon.Warning);
                     EndOperation(operation, "분류 ENVI 저장에 실패했습니다.", true, true);
                 }
+            }
+        }
+
+        private void SaveLumetraSpectralIndexImage()
+        {
+            LumetraSpectralIndexResult index = documentSession.AnalysisIndexResult;
+            Bitmap image = documentSession.AnalysisImage;
+            if (index == null || image == null)
+            {
+                MessageBox.Show(
+                    "저장할 지수 결과가 없습니다.",
+                    "지수 이미지 저장",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+            using (var dialog = new SaveFileDialog())
+            {
+                dialog.Filter = "PNG Image (*.png)|*.png";
+                dialog.Title = "지수 이미지 저장";
+                dialog.FileName = SafeLumetraFileName(index.IndexName) + ".png";
+                if (dialog.ShowDialog() != DialogResult.OK) return;
+                LumetraLog.WriteFileSaveStarted(
+                    "spectral_index_image",
+                    dialog.FileName,
+                    "index=" + index.IndexName);
+                // The displayed image is saved, with its colour map and threshold mask, and the
+                // legend strip below it.
+                using (Bitmap export = CreateLumetraSpectralIndexLegendImage(image, index))
+                    export.Save(dialog.FileName, ImageFormat.Png);
+                LumetraLog.WriteFileSaved(
+                    "spectral_index_image",
+                    dialog.FileName,
+                    "index=" + index.IndexName + "; width=" + image.Width + "; height=" + image.Height);
+            }
+        }
+
+        /// <summary>
+        /// Puts a legend strip under the index image: the index name and the colour map of the
+        /// analysis display from the lowest to the highest valid value.
+        /// </summary>
+        private Bitmap CreateLumetraSpectralIndexLegendImage(Bitmap image, LumetraSpectralIndexResult index)
+        {
+            float minimum = float.NaN, maximum = float.NaN;
+            foreach (float value in index.Values)
+            {
+                if (float.IsNaN(value) || float.IsInfinity(value)) continue;
+                if (float.IsNaN(minimum) || value < minimum) minimum = value;
+                if (float.IsNaN(maximum) || value > maximum) maximum = value;
+            }
+            int legendHeight = 56;
+            int width = Math.Max(image.Width, 320);
+            var export = new Bitmap(width, image.Height + legendHeight, PixelFormat.Format24bppRgb);
+            using (Graphics graphics = Graphics.FromImage(export))
+            using (var font = new Font("Segoe UI", 9F))
+            using (var textBrush = new SolidBrush(LumetraTheme.Text))
+            {
+                graphics.Clear(LumetraTheme.AppBackground);
+                graphics.DrawImage(image, new Rectangle(0, 0, image.Width, image.Height));
+                byte[] palette = DisplayColorMapPalette.Get(documentSession.AnalysisDisplay.ColorMap, documentSession.AnalysisDisplay.InvertColorMap);
+                int barLeft = 8, barWidth = width - 16, barTop = image.Height + 26;
+                // The palette holds 256 RGB entries, spread over the width of the bar.
+                for (int x = 0; x < barWidth; x++)
+                {
+                    int entry = (int)((long)x * 255 / Math.Max(1, barWidth - 1)) * 3;
+                    using (var pen = new Pen(Color.FromArgb(palette[entry], palette[entry + 1], palette[entry + 2])))
+                        graphics.DrawLine(pen, barLeft + x, barTop, barLeft + x, barTop + 12);
+                }
+                graphics.DrawString(index.IndexName, font, textBrush, barLeft, image.Height + 6);
+                string range = minimum.ToString("0.####", CultureInfo.InvariantCulture) + " – " + maximum.ToString("0.####", CultureInfo.InvariantCulture);
+                SizeF rangeSize = graphics.MeasureString(range, font);
+                graphics.DrawString(range, font, textBrush, width - 8 - rangeSize.Width, image.Height + 6);
+            }
+            return export;
+        }
+
+        private void SaveLumetraClassificationImage()
+        {
+            Bitmap image = documentSession.ClassificationImage;
+            if (image == null)
+            {
+                MessageBox.Show(
+                    "저장할 분류 결과가 없습니다.",
+                    "분류 이미지 저장",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+            using (var dialog = new SaveFileDialog())
+            {
+                dialog.Filter = "PNG Image (*.png)|*.png";
+                dialog.Title = "분류 이미지 저장";
+                dialog.FileName = "SAM_Classification.png";
+                if (dialog.ShowDialog() != DialogResult.OK) return;
+                LumetraLog.WriteFileSaveStarted("classification_image", dialog.FileName);
+                // A copy is encoded, so the bitmap shown in the view is not handed to Save.
+                using (Bitmap copy = new Bitmap(image)) copy.Save(dialog.FileName, ImageFormat.Png);
+                LumetraLog.WriteFileSaved(
+                    "classification_image",
+                    dialog.FileName,
+                    "width=" + image.Width + "; height=" + image.Height);
+            }
+        }
+
+        private void SaveLumetraClassificationStatisticsCsv()
+        {
+            LumetraSamClassificationResult result = documentSession.ClassificationResult;
+            if (result == null)
+            {
+                MessageBox.Show(
+                    "저장할 분류 결과가 없습니다.",
+                    "분류 통계 저장",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+            using (var dialog = new SaveFileDialog())
+            {
+                dialog.Filter = "CSV 파일 (*.csv)|*.csv";
+                dialog.Title = "분류 통계 CSV 저장";
+                dialog.FileName = "SAM_Classification_Statistics.csv";
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                LumetraLog.WriteFileSaveStarted(
+                    "classification_statistics_csv",
+                    dialog.FileName,
+                    "classCount=" + result.Classes.Count);
+                // Shares are of every pixel of the image, so the class rows and the unclassified
+                // row add up to 100 %.
+                double total = Math.Max(1L, (long)result.Width * result.Height);
+                using (var writer = new StreamWriter(dialog.FileName, false, System.Text.Encoding.UTF8))
+                {
+                    writer.WriteLine("임계각(°)," + (result.MaximumAngleRadians * 180.0 / Math.PI).ToString("F2", CultureInfo.InvariantCulture));
+                    writer.WriteLine("클래스,색상,픽셀 수,비율(%)");
+                    // Counts[0] holds the unclassified pixels and Counts[i + 1] those of class i.
+                    for (int i = 0; i < result.Classes.Count; i++)
+                        writer.WriteLine(string.Format(
+                            CultureInfo.InvariantCulture,
+                            "\"{0}\",{1},{2},{3:F4}",
+                            result.Classes[i].Name.Replace("\"", "\"\""),
+                            LumetraClassificationTrainingFile.ColorText(result.Classes[i].Color),
+                            result.Counts[i + 1],
+                            result.Counts[i + 1] * 100.0 / total));
+                    writer.WriteLine(string.Format(
+                        CultureInfo.InvariantCulture,
+                        "\"미분류\",,{0},{1:F4}",
+                        result.Counts[0],
+                        result.Counts[0] * 100.0 / total));
+                }
+                LumetraLog.WriteFileSaved(
+                    "classification_statistics_csv",
+                    dialog.FileName,
+                    "classCount=" + result.Classes.Count);
+            }
+        }
+
+        private void SaveLumetraClassificationSpectrumCsv()
+        {
+            SaveLumetraSpectrumCsv(lumetraShell.GetClassificationSpectrum(), "source=classification", "SAM_Class_Spectrum.csv");
+        }
+
+        /// <summary>
+        /// The file holds class ids, names, colours and ROI shapes with the size of the image they
+        /// were drawn on; spectra are computed again when it is imported.
+        /// </summary>
+        private void ExportLumetraClassificationTrainingSet()
+        {
+            DocumentKind kind;
+            long version;
+            EnviLoader source;
+            if (!lumetraShell.HasClassificationTrainingData ||
+                !TryGetLumetraClassificationSource(out kind, out version, out source))
+            {
+                MessageBox.Show(
+                    "내보낼 학습 ROI가 없습니다.",
+                    "학습 ROI 내보내기",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+            LumetraClassificationTrainingFile file =
+                lumetraShell.CreateClassificationTrainingFile(source.Header.Samples, source.Header.Lines);
+            using (var dialog = new SaveFileDialog())
+            {
+                dialog.Filter = "학습 ROI 파일 (*.json)|*.json";
+                dialog.Title = "학습 ROI 내보내기";
+                dialog.FileName = "SAM_Training.json";
+                if (dialog.ShowDialog() != DialogResult.OK) return;
+                LumetraLog.WriteFileSaveStarted(
+                    "classification_training",
+                    dialog.FileName,
+                    "document=" + kind + "; classCount=" + file.Classes.Count);
+                try
+                {
+                    file.Save(dialog.FileName);
+                    LumetraLog.WriteFileSaved(
+                        "classification_training",
+                        dialog.FileName,
+                        "document=" + kind + "; classCount=" + file.Classes.Count);
+                    lumetraShell.SetStatus("학습 ROI 내보내기가 완료되었습니다.", LumetraTheme.AccentLight);
+                }
+                catch (Exception ex)
+                {
+                    LumetraLog.WriteException(
+                        "classification_training.export.failed",
+                        ex,
+                        "outputFile=" + Path.GetFileName(dialog.FileName));
+                    MessageBox.Show(
+                        ex.Message,
+                        "학습 ROI 내보내기 오류",
+                        MessageBoxButtons.OK,
+                        MessageBoxIcon.Warning);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This is async void because it is started as a fire-and-forget handler; every exception
+        /// is caught inside. Each ROI's spectrum is computed again on the current source, and the
+        /// class and ROI ids of the file are kept, so later removals from the class list find
+        /// the ROIs shown on the image.
+        /// </summary>
+        private async void ImportLumetraClassificationTrainingSetAsync()
+        {
+            if (operationController.Active != null) return;
+            DocumentKind kind;
+            long version;
+            EnviLoader source;
+            if (!TryGetLumetraClassificationSource(out kind, out version, out source))
+            {
+                MessageBox.Show(
+                    "학습 ROI를 불러올 원본 또는 반사율 영상을 먼저 여세요.",
+                    "학습 ROI 불러오기",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Information);
+                return;
+            }
+            string path;
+            using (var dialog = new OpenFileDialog())
+            {
+                dialog.Filter = "학습 ROI 파일 (*.json)|*.json|All Files (*.*)|*.*";
+                dialog.Title = "학습 ROI 불러오기";
+                if (dialog.ShowDialog(this) != DialogResult.OK) return;
+                path = dialog.FileName;
+            }
+            CancellationTokenSource operation = BeginOperation(
+                "학습 ROI 불러오는 중...",
+                "file=" + Path.GetFileName(path));
+            bool failed = false;
+            try
+            {
+                LumetraClassificationTrainingFile file = LumetraClassificationTrainingFile.Load(path);
+                if (file.Samples != source.Header.Samples || file.Lines != source.Header.Lines)
+                    throw new InvalidDataException(string.Format(
+                        "학습 ROI 파일의 영상 크기({0}×{1})가 현재 영상({2}×{3})과 다릅니다.",
+                        file.Samples, file.Lines, source.Header.Samples, source.Header.Lines));
+                var imported = new List<LumetraClassificationTrainingImportClass>();
+                var entries = new Dictionary<Guid, List<ClassificationTrainingRoiEntry>>();
+                foreach (LumetraClassificationTrainingClassFile classFile in file.Classes)
+                {
+                    var importedClass = new LumetraClassificationTrainingImportClass
+                    {
+                        Id = Guid.Parse(classFile.Id),
+                        Name = classFile.Name,
+                        Color = LumetraClassificationTrainingFile.ParseColor(classFile.Color)
+                    };
+                    var classEntries = new List<ClassificationTrainingRoiEntry>();
+                    foreach (LumetraClassificationTrainingRoiFile roiFile in classFile.Rois)
+                    {
+                        RoiDisplayData shape = roiFile.CreateRoi(0, importedClass.Color, string.Empty, file.Samples, file.Lines);
+                        int pixels = RoiGeometry.CountPixels(shape, file.Samples, file.Lines);
+                        // The label is the one a drawn training ROI gets.
+                        string descriptor = string.Format("{0} · 학습 ROI {1} ({2:N0}px)", importedClass.Name, classEntries.Count + 1, pixels);
+                        var roi = new RoiDisplayData(0, shape.Tool, shape.ImageBounds, importedClass.Color, descriptor, pixels, shape.Vertices);
+                        SpectrumSeriesData spectrum = await lumetraSpectrumWorkflow.ExecuteAsync(
+                            new LumetraSpectrumRequest { Document = source, DocumentKind = kind, DocumentVersion = version, Roi = roi },
+                            operation.Token);
+                        Guid roiId = Guid.Parse(roiFile.Id);
+                        importedClass.Rois.Add(new LumetraClassificationTrainingImportRoi { Id = roiId, Roi = roi, Spectrum = spectrum, Pixels = pixels });
+                        classEntries.Add(new ClassificationTrainingRoiEntry { Id = roiId, DocumentKind = kind, DocumentVersion = version, Roi = roi });
+                    }
+                    imported.Add(importedClass);
+                    if (classEntries.Count > 0) entries[importedClass.Id] = classEntries;
+                }
+                // A document replaced while the spectra were computed does not get the set.
+                if (!IsCurrentLumetraVersion(kind, version)) return;
+                classificationTrainingRois.Clear();
+                foreach (KeyValuePair<Guid, List<ClassificationTrainingRoiEntry>> pair in entries)
+                    classificationTrainingRois[pair.Key] = pair.Value;
+                lumetraShell.ReplaceClassificationTrainingSet(imported);
+                if (classificationTrainingActive && classificationTrainingDocument == kind && classificationTrainingVersion == version)
+                    ShowLumetraClassificationTrainingRois(kind, version);
+                LumetraLog.WriteFileLoaded(
+                    "classification_training",
+                    path,
+                    "document=" + kind + "; classCount=" + imported.Count);
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception ex)
+            {
+                LumetraLog.WriteException(
+                    "classification_training.import.failed",
+                    ex,
+                    "file=" + Path.GetFileName(path));
+                failed = true;
+                MessageBox.Show(
+                    ex.Message,
+                    "학습 ROI 불러오기 오류",
+                    MessageBoxButtons.OK,
+                    MessageBoxIcon.Warning);
+            }
+            finally
+            {
+                EndOperation(
+                    operation,
+                    operation.IsCancellationRequested ? "학습 ROI 불러오기를 취소했습니다." : (failed ? "학습 ROI 불러오기에 실패했습니다." : "학습 ROI 불러오기가 완료되었습니다."),
+                    failed,
+                    true);
             }
         }
 

@@ -9,6 +9,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using ExcelDataReader;
+using Color = System.Drawing.Color;
 
 namespace Lumetra_workspace
 {
@@ -169,7 +170,7 @@ namespace Lumetra_workspace
             // order.
             part.Stylesheet = new Stylesheet(
                 new NumberingFormats(new NumberingFormat { NumberFormatId = 164, FormatCode = "0.0000%" }),
-                new Fonts(new Font()),
+                new Fonts(new DocumentFormat.OpenXml.Spreadsheet.Font()),
                 new Fills(new Fill(new PatternFill { PatternType = PatternValues.None }), new Fill(new PatternFill { PatternType = PatternValues.Gray125 })),
                 new Borders(new Border()),
                 new CellStyleFormats(new CellFormat()),

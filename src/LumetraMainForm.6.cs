@@ -180,6 +180,20 @@ namespace Lumetra_workspace
 
         private static readonly Random roiColorRandom = new Random();
 
+        /// <summary>
+        /// Picks a random light colour that no drawn ROI uses yet, so it stands out on the dark
+        /// canvas and from the other ROIs.
+        /// </summary>
+        private static System.Drawing.Color GetNextRoiColor(System.Collections.Generic.List<RoiItem> existing)
+        {
+            while (true)
+            {
+                // Each channel is at least 80, so no choice sinks into the dark background.
+                System.Drawing.Color color = System.Drawing.Color.FromArgb(roiColorRandom.Next(80, 256), roiColorRandom.Next(80, 256), roiColorRandom.Next(80, 256));
+                if (!existing.Exists(roi => roi.DisplayColor.ToArgb() == color.ToArgb())) return color;
+            }
+        }
+
         private async Task PerformLumetraReflectanceCalibrationAsync(CalibrationExecutionRequestedEventArgs e)
         {
             // The request is ignored when it belongs to an older document version, another
@@ -190,7 +204,7 @@ namespace Lumetra_workspace
             this.lumetraCalibrationMode = e.Mode;
             // The white-target and white-ROI line-scan modes take their white reference from a
             // marked rectangle in the scene; all other modes need a loaded white file.
-            bool useRoi = e.Mode == CalibrationReferenceMode.WhiteTargetOnScene || e.Mode == CalibrationReferenceMode.WhiteRoiLineScan;
+            bool useRoi = e.Mode == CalibrationReferenceMode.WhiteRoi || e.Mode == CalibrationReferenceMode.WhiteRoiLineScan;
             System.Drawing.Rectangle? sceneWhiteRoi = null;
             if (useRoi)
             {

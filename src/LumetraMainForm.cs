@@ -21,6 +21,129 @@ namespace Lumetra_workspace
 {
     public partial class LumetraMainForm : Form
     {
+        private readonly LumetraDocumentSession documentSession = new LumetraDocumentSession();
+        private readonly LumetraOperationController operationController = new LumetraOperationController();
+        private readonly LumetraShell lumetraShell;
+        private readonly LumetraDocumentWorkflow lumetraDocumentWorkflow = new LumetraDocumentWorkflow();
+        private readonly LumetraDisplayWorkflow lumetraDisplayWorkflow = new LumetraDisplayWorkflow();
+        private readonly LumetraSpectrumWorkflow lumetraSpectrumWorkflow = new LumetraSpectrumWorkflow();
+        private readonly LumetraCalibrationWorkflow lumetraCalibrationWorkflow = new LumetraCalibrationWorkflow();
+        private readonly LumetraColorimetryWorkflow lumetraColorimetryWorkflow = new LumetraColorimetryWorkflow();
+        private readonly LumetraSpectralIndexWorkflow lumetraSpectralIndexWorkflow = new LumetraSpectralIndexWorkflow();
+        private readonly LumetraSpectralIndexStatisticsWorkflow lumetraSpectralIndexStatisticsWorkflow = new LumetraSpectralIndexStatisticsWorkflow();
+        private readonly LumetraBandOperationWorkflow lumetraBandOperationWorkflow = new LumetraBandOperationWorkflow();
+        private readonly LumetraCustomFormulaWorkflow lumetraCustomFormulaWorkflow = new LumetraCustomFormulaWorkflow();
+        private readonly LumetraSamClassificationWorkflow lumetraSamClassificationWorkflow = new LumetraSamClassificationWorkflow();
+        // UI-thread timers: their handlers touch controls.
+        private readonly System.Windows.Forms.Timer displaySettingsDebounceTimer = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer lumetraPointerValueTimer = new System.Windows.Forms.Timer();
+        private readonly System.Windows.Forms.Timer resourceUsageTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+
+        private DateTime? operationStartedAtUtc;
+        private string operationLogContext;
+        private DateTime lastResourceSampleTime;
+        private TimeSpan lastProcessCpuTime;
+        private bool closeConfirmedAfterWorkWarning;
+
+        private bool isDisplayRendering;
+        private CancellationTokenSource activeDisplayRenderCancellation;
+        private bool pendingLumetraDisplayRequest;
+        private DisplaySettingsChangedEventArgs pendingLumetraDisplayArgs;
+        private LumetraDisplayMode pendingLumetraDisplayMode = LumetraDisplayMode.Rgb;
+        private int pendingLumetraSingleBand = -1;
+        private DisplaySettingsChangedEventArgs debouncedDisplayArgs;
+        private LumetraDisplayMode debouncedDisplayMode = LumetraDisplayMode.Rgb;
+        private int debouncedDisplaySingleBand = -1;
+
+        private long lumetraDocumentVersionSeed;
+        private long lumetraSpectralIndexStatisticsRevision;
+        private DocumentKind lumetraActiveDocument = DocumentKind.Original;
+        private bool synchronizingLumetraDocument;
+
+        private CalibrationReferenceMode? lumetraCalibrationMode;
+        private Rectangle? calibrationWhiteRoi;
+        private long calibrationWhiteRoiVersion;
+        private bool calibrationWhiteRoiSelectionActive;
+        private Rectangle? calibrationWhiteRoiBeforeSelection;
+        private long calibrationWhiteRoiVersionBeforeSelection;
+        private RoiToolKind calibrationRoiPreviousTool;
+        private bool calibrationRoiPreviousPanMode;
+
+        private bool classificationTrainingActive;
+        private DocumentKind classificationTrainingDocument;
+        private long classificationTrainingVersion;
+        private Guid classificationTrainingClassId;
+        private string classificationTrainingClassName;
+        private Color classificationTrainingClassColor;
+        private readonly Dictionary<Guid, List<ClassificationTrainingRoiEntry>> classificationTrainingRois = new Dictionary<Guid, List<ClassificationTrainingRoiEntry>>();
+
+        private DocumentKind pendingPointerDocument;
+        private long pendingPointerVersion;
+        private Point? pendingPointerPoint;
+        private bool pendingPointerValueDirty;
+
+        // 제목 표시줄을 끌 때 시작한 화면 좌표와 창 위치입니다.
+        private Point? titleBarDragCursor;
+        private Point titleBarDragLocation;
+
+        /// <summary>
+        /// Raised once the form is shown, so the startup splash can close.
+        /// </summary>
+        internal event EventHandler StartupReady;
+
+        public LumetraMainForm()
+        {
+            Text = "Lumetra";
+            // The shell draws its own title bar with minimise, maximise and close buttons, so the
+            // form has no system border.
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.CenterScreen;
+            Size = new Size(1440, 900);
+            BackColor = LumetraTheme.AppBackground;
+            lumetraShell = new LumetraShell();
+            Controls.Add(lumetraShell);
+            // The licence is read before InitializeLumetraFunctionalConnection sets the Open
+            // command from it.
+            LumetraLicenseService.Initialize();
+            lumetraShell.CancelRequested += (s, e) => CancelActiveOperation();
+            // Closing goes through OnFormClosing, which asks before open work is dropped.
+            lumetraShell.CloseRequested += (s, e) => Close();
+            lumetraShell.MinimizeRequested += (s, e) => WindowState = FormWindowState.Minimized;
+            lumetraShell.MaximizeRequested += (s, e) => SetLumetraMaximized(WindowState != FormWindowState.Maximized);
+            lumetraShell.TitleBarDoubleClicked += (s, e) => SetLumetraMaximized(WindowState != FormWindowState.Maximized);
+            lumetraShell.TitleBarMouseDown += (s, e) => { if (e.Button == MouseButtons.Left && WindowState == FormWindowState.Normal) { titleBarDragCursor = MousePosition; titleBarDragLocation = Location; } };
+            // The drag follows the cursor in screen coordinates, because the sender may be any
+            // control of the title bar.
+            lumetraShell.TitleBarMouseMove += (s, e) => { if (titleBarDragCursor.HasValue) Location = new Point(titleBarDragLocation.X + MousePosition.X - titleBarDragCursor.Value.X, titleBarDragLocation.Y + MousePosition.Y - titleBarDragCursor.Value.Y); };
+            lumetraShell.TitleBarMouseUp += (s, e) => titleBarDragCursor = null;
+            resourceUsageTimer.Tick += (s, e) => UpdateResourceUsage();
+            ResetResourceSample();
+            resourceUsageTimer.Start();
+        }
+
+        protected override void OnLoad(EventArgs e)
+        {
+            base.OnLoad(e);
+            // The handles exist now, so the shell can queue its split layout.
+            InitializeLumetraFunctionalConnection();
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            StartupReady?.Invoke(this, EventArgs.Empty);
+        }
+
+        // 테두리 없는 창을 작업 영역 크기로 최대화하거나 되돌립니다.
+        private void SetLumetraMaximized(bool maximized)
+        {
+            // Without a system border a maximised form would cover the taskbar, so it is held to
+            // the working area of its screen.
+            if (maximized) MaximizedBounds = Screen.FromControl(this).WorkingArea;
+            WindowState = maximized ? FormWindowState.Maximized : FormWindowState.Normal;
+            lumetraShell.SetMaximized(maximized);
+        }
+
         // 색인용 CIE L*a*b*를 sRGB로 바꾸는 기능 메서드입니다.
         private static Color LabToSrgb(double l, double a, double b)
         {

@@ -64,7 +64,7 @@ namespace Lumetra_workspace
             lumetraShell.RoiGestureCompleted += async (s, e) => await HandleLumetraRoiGestureAsync(e);
             lumetraShell.SelectionModeChanged += (s, e) => SetLumetraSelectionMode(e.DocumentKind, e.DocumentVersion, e.SelectionMode);
             // Only a reset scoped to the current document is handled here.
-            lumetraShell.ResetRequested += (s, e) => { if (e.Scope == LumetraResetScope.CurrentDocument && IsCurrentLumetraVersion(e.DocumentKind, e.DocumentVersion)) ResetLumetraDataAndCharts(e.DocumentKind); };
+            lumetraShell.ResetRequested += (s, e) => { if (e.Scope == ResetScope.DataAndCharts && IsCurrentLumetraVersion(e.DocumentKind, e.DocumentVersion)) ResetLumetraDataAndCharts(e.DocumentKind); };
             displaySettingsDebounceTimer.Tick += (s, e) => FlushDebouncedLumetraDisplaySettings();
             lumetraShell.DisplaySettingsChanged += (s, e) => QueueLumetraDisplaySettings(e, e.DisplayMode, e.SingleBand);
             lumetraShell.RgbPresetRequested += (kind, version, headerRgb) => ApplyLumetraRgbPreset(kind, version, headerRgb);
@@ -87,7 +87,7 @@ namespace Lumetra_workspace
             };
             lumetraShell.CalibrationWhiteRoiSelectionRequested += () => ToggleCalibrationWhiteRoiSelection();
             lumetraShell.CalibrationModeChanged += OnCalibrationModeChanged;
-            lumetraShell.CalibrationRequested += async (s, e) => await ApplyLumetraCalibrationAsync(e);
+            lumetraShell.CalibrationRequested += async (s, e) => await PerformLumetraReflectanceCalibrationAsync(e);
             lumetraShell.ColorCalculationRequested += async (s, e) => await CalculateLumetraColorCoordinatesAsync(e);
             lumetraShell.SpectralIndexCalculationRequested += async (s, e) => await CalculateLumetraSpectralIndexAsync(e);
             lumetraShell.BandOperationCalculationRequested += async (s, e) => await CalculateLumetraBandOperationAsync(e);
@@ -201,9 +201,39 @@ namespace Lumetra_workspace
             }
         }
 
+        private void SaveLumetraViewportCapture()
+        {
+            // The save menu does not go through ExportLumetraResult, so the licence is checked
+            // here.
+            if (!EnsureLumetraExportAllowed()) return;
+            using (Bitmap capture = lumetraShell.CaptureActiveImageWithOverlays())
+            {
+                if (capture == null) { MessageBox.Show("캡처할 이미지 창이 없습니다.", "알림", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+                using (SaveFileDialog dialog = new SaveFileDialog { Filter = "PNG Image (*.png)|*.png|JPEG Image (*.jpg)|*.jpg|Bitmap Image (*.bmp)|*.bmp", Title = "이미지 창 캡처 저장", FileName = "Hyperspectral_Capture.png" })
+                {
+                    if (dialog.ShowDialog() != DialogResult.OK) return;
+                    LumetraLog.WriteFileSaveStarted("viewport_capture", dialog.FileName, "document=" + CurrentLumetraDocument.ToString());
+                    System.Drawing.Imaging.ImageFormat format = System.Drawing.Imaging.ImageFormat.Png;
+                    if (dialog.FileName.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase)) format = System.Drawing.Imaging.ImageFormat.Jpeg;
+                    else if (dialog.FileName.EndsWith(".bmp", StringComparison.OrdinalIgnoreCase)) format = System.Drawing.Imaging.ImageFormat.Bmp;
+                    capture.Save(dialog.FileName, format);
+                    LumetraLog.WriteFileSaved("viewport_capture", dialog.FileName,
+                        "document=" + CurrentLumetraDocument.ToString() + "; width=" + capture.Width + "; height=" + capture.Height);
+                }
+            }
+        }
+
         private void SaveLumetraSpectrumCsv(DocumentKind kind)
         {
-            SpectrumResultSnapshot snapshot = GetLumetraState(kind).Spectrum;
+            SaveLumetraSpectrumCsv(GetLumetraState(kind).Spectrum, "document=" + kind.ToString(), "Spectrum_Data.csv");
+        }
+
+        /// <summary>
+        /// Writes the series as CSV: Wavelength and one column per series. The classification
+        /// page's class spectra use it too.
+        /// </summary>
+        private void SaveLumetraSpectrumCsv(SpectrumResultSnapshot snapshot, string context, string fileName)
+        {
             // A missing snapshot and one with no series are both treated as nothing to save.
             if (snapshot == null || snapshot.Series.Count == 0)
             {
@@ -215,7 +245,7 @@ namespace Lumetra_workspace
             {
                 Filter = "CSV File (*.csv)|*.csv",
                 Title = "스펙트럼 데이터 CSV 저장",
-                FileName = "Spectrum_Data.csv"
+                FileName = fileName
             })
             {
                 if (dialog.ShowDialog() != DialogResult.OK) return;
@@ -223,7 +253,7 @@ namespace Lumetra_workspace
                 LumetraLog.WriteFileSaveStarted(
                     "spectrum_csv",
                     dialog.FileName,
-                    "document=" + kind.ToString() +
+                    context +
                     "; series=" + snapshot.Series.Count);
 
                 // The row count is that of the longest series. Shorter series leave empty cells in
@@ -277,7 +307,7 @@ namespace Lumetra_workspace
                 LumetraLog.WriteFileSaved(
                     "spectrum_csv",
                     dialog.FileName,
-                    "document=" + kind.ToString() +
+                    context +
                     "; series=" + snapshot.Series.Count +
                     "; rows=" + maxRows);
             }
