@@ -76,7 +76,7 @@ namespace Lumetra_workspace
             base.OnPaint(e);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             // Width-1 and Height-1 keep the right and bottom strokes inside the client area.
-            using (GraphicsPath path = CreateRoundedPath(
+            using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, this.Width - 1), Math.Max(1, this.Height - 1)),
                 LumetraDpiMetrics.Scale(this, 7)))
             using (Pen pen = new Pen(LumetraTheme.Border, this.DeviceDpi / 96f))
@@ -88,25 +88,11 @@ namespace Lumetra_workspace
         private void UpdateRegion()
         {
             if (this.Width <= 0 || this.Height <= 0) return;
-            using (GraphicsPath path = CreateRoundedPath(new Rectangle(0, 0, this.Width, this.Height),
+            using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(new Rectangle(0, 0, this.Width, this.Height),
                 LumetraDpiMetrics.Scale(this, 7)))
             {
                 this.Region = new Region(path);
             }
-        }
-
-        private static GraphicsPath CreateRoundedPath(Rectangle rect, int radius)
-        {
-            // r is the arc diameter, so it is twice the radius. It is capped by the shorter side
-            // and is at least 2.
-            int r = Math.Max(2, Math.Min(Math.Min(rect.Width, rect.Height), radius * 2));
-            GraphicsPath path = new GraphicsPath();
-            path.AddArc(rect.Left, rect.Top, r, r, 180, 90);
-            path.AddArc(rect.Right - r, rect.Top, r, r, 270, 90);
-            path.AddArc(rect.Right - r, rect.Bottom - r, r, r, 0, 90);
-            path.AddArc(rect.Left, rect.Bottom - r, r, r, 90, 90);
-            path.CloseFigure();
-            return path;
         }
     }
 }

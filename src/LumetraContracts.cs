@@ -79,7 +79,8 @@ namespace Lumetra_workspace
             IList<double> wavelengths = null,
             string wavelengthUnit = null,
             ReflectanceDataOrigin reflectanceOrigin = ReflectanceDataOrigin.Unknown,
-            string processingDescription = null, IList<string> bandNames = null)
+            string processingDescription = null, IList<string> bandNames = null,
+            string classificationSource = null, string spectralIndexName = null)
         {
             OperationId = operationId;
             DocumentKind = documentKind;
@@ -110,6 +111,8 @@ namespace Lumetra_workspace
             // Band names follow the same rule as wavelengths: a private copy, read-only, and empty
             // rather than null when none are given.
             BandNames = new ReadOnlyCollection<string>(new List<string>(bandNames ?? new string[0]));
+            ClassificationSource = classificationSource ?? string.Empty;
+            SpectralIndexName = spectralIndexName ?? string.Empty;
         }
         internal Guid OperationId { get; private set; }
         internal DocumentKind DocumentKind { get; private set; }
@@ -131,6 +134,8 @@ namespace Lumetra_workspace
         internal ReflectanceDataOrigin ReflectanceOrigin { get; private set; }
         internal string ProcessingDescription { get; private set; }
         internal IReadOnlyList<string> BandNames { get; private set; }
+        internal string ClassificationSource { get; private set; }
+        internal string SpectralIndexName { get; private set; }
     }
 
     /// <summary>

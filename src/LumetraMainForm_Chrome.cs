@@ -11,14 +11,14 @@ namespace Lumetra_workspace
     /// <summary>
     /// Shared dark colour scheme for custom-drawn controls and tool strips.
     /// </summary>
-    internal static class UiPalette
+    internal static class LumetraTheme
     {
-        internal static readonly Color Background = Color.FromArgb(3, 24, 39);
+        internal static readonly Color AppBackground = Color.FromArgb(3, 24, 39);
         internal static readonly Color Canvas = Color.FromArgb(2, 10, 17);
         internal static readonly Color Panel = Color.FromArgb(5, 32, 51);
-        internal static readonly Color Section = Color.FromArgb(11, 49, 73);
+        internal static readonly Color Titlebar = Color.FromArgb(11, 49, 73);
         internal static readonly Color Toolbar = Color.FromArgb(4, 34, 54);
-        internal static readonly Color Control = Color.FromArgb(14, 56, 83);
+        internal static readonly Color ActionButtonFill = Color.FromArgb(14, 56, 83);
         internal static readonly Color Border = Color.FromArgb(18, 112, 150);
         internal static readonly Color Grid = Color.FromArgb(40, 79, 101);
         internal static readonly Color Text = Color.FromArgb(238, 248, 255);
@@ -47,7 +47,7 @@ namespace Lumetra_workspace
             if (button != null && button.Checked)
             {
                 Rectangle bounds = new Rectangle(Point.Empty, e.Item.Size);
-                using (SolidBrush brush = new SolidBrush(UiPalette.AccentLight))
+                using (SolidBrush brush = new SolidBrush(LumetraTheme.AccentLight))
                 {
                     e.Graphics.FillRectangle(brush, bounds);
                 }
@@ -70,18 +70,18 @@ namespace Lumetra_workspace
         /// </summary>
         private sealed class DarkColorTable : ProfessionalColorTable
         {
-            public override Color ToolStripGradientBegin { get { return UiPalette.Toolbar; } }
-            public override Color ToolStripGradientMiddle { get { return UiPalette.Toolbar; } }
-            public override Color ToolStripGradientEnd { get { return UiPalette.Toolbar; } }
-            public override Color MenuItemSelected { get { return UiPalette.Hover; } }
-            public override Color MenuItemSelectedGradientBegin { get { return UiPalette.Hover; } }
-            public override Color MenuItemSelectedGradientEnd { get { return UiPalette.Hover; } }
-            public override Color ButtonSelectedHighlight { get { return UiPalette.Hover; } }
-            public override Color ButtonSelectedHighlightBorder { get { return UiPalette.AccentLight; } }
-            public override Color ButtonPressedHighlight { get { return UiPalette.Pressed; } }
-            public override Color ButtonPressedHighlightBorder { get { return UiPalette.Accent; } }
-            public override Color SeparatorDark { get { return UiPalette.Border; } }
-            public override Color SeparatorLight { get { return UiPalette.Toolbar; } }
+            public override Color ToolStripGradientBegin { get { return LumetraTheme.Toolbar; } }
+            public override Color ToolStripGradientMiddle { get { return LumetraTheme.Toolbar; } }
+            public override Color ToolStripGradientEnd { get { return LumetraTheme.Toolbar; } }
+            public override Color MenuItemSelected { get { return LumetraTheme.Hover; } }
+            public override Color MenuItemSelectedGradientBegin { get { return LumetraTheme.Hover; } }
+            public override Color MenuItemSelectedGradientEnd { get { return LumetraTheme.Hover; } }
+            public override Color ButtonSelectedHighlight { get { return LumetraTheme.Hover; } }
+            public override Color ButtonSelectedHighlightBorder { get { return LumetraTheme.AccentLight; } }
+            public override Color ButtonPressedHighlight { get { return LumetraTheme.Pressed; } }
+            public override Color ButtonPressedHighlightBorder { get { return LumetraTheme.Accent; } }
+            public override Color SeparatorDark { get { return LumetraTheme.Border; } }
+            public override Color SeparatorLight { get { return LumetraTheme.Toolbar; } }
         }
     }
 }

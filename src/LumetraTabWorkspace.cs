@@ -128,7 +128,7 @@ namespace Lumetra_workspace
             base.OnPaint(e);
             if (Width < 2 || Height < 2) return;
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            using (GraphicsPath path = CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), LumetraDpiMetrics.Scale(this, 7)))
+            using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), LumetraDpiMetrics.Scale(this, 7)))
             using (SolidBrush fill = new SolidBrush(LumetraTheme.Panel))
             using (Pen outline = new Pen(LumetraTheme.Border, 1.1f * DeviceDpi / 96f))
             {
@@ -202,19 +202,6 @@ namespace Lumetra_workspace
             // running underneath them.
             TabStrip.RightInset = actionWidth + LumetraDpiMetrics.Scale(this, 14);
             Invalidate();
-        }
-
-        private static GraphicsPath CreateRoundedPath(Rectangle rect, int radius)
-        {
-            // The diameter is capped at the shorter side so opposite corners cannot overlap.
-            int diameter = Math.Max(2, Math.Min(Math.Min(rect.Width, rect.Height), radius * 2));
-            GraphicsPath path = new GraphicsPath();
-            path.AddArc(rect.Left, rect.Top, diameter, diameter, 180, 90);
-            path.AddArc(rect.Right - diameter, rect.Top, diameter, diameter, 270, 90);
-            path.AddArc(rect.Right - diameter, rect.Bottom - diameter, diameter, diameter, 0, 90);
-            path.AddArc(rect.Left, rect.Bottom - diameter, diameter, diameter, 90, 90);
-            path.CloseFigure();
-            return path;
         }
     }
 }
