@@ -126,6 +126,9 @@ namespace Lumetra_workspace
             base.OnLoad(e);
             // The handles exist now, so the shell can queue its split layout.
             InitializeLumetraFunctionalConnection();
+            // The status line starts with the licence state, which decides whether Open works.
+            SetStatusVisual(LumetraLicenseService.Current.CanOpen ? LumetraStatus.Ready : LumetraStatus.Warning,
+                "제품 라이선스: " + LumetraLicenseService.StatusText(LumetraLicenseService.Current));
         }
 
         protected override void OnShown(EventArgs e)
@@ -511,6 +514,8 @@ namespace Lumetra_workspace
             lumetraShell?.SetDisplayPreviewEnabled(isLoading && isDisplayRendering);
             lumetraShell?.SetInteractionState(isLoading ? new LumetraInteractionState(
                 false, false, false, false, false, true) : LumetraInteractionState.Idle);
+            // The idle state enables Open again, so the licence decides it once more.
+            if (!isLoading) lumetraShell?.SetCommandEnabled("open", LumetraLicenseService.Current.CanOpen);
             // When loading ends, the status colour is inferred from the final message text instead
             // of being assumed to be success.
             SetStatusVisual(isLoading ? LumetraStatus.Working : StatusFromMessage(statusText), statusText);

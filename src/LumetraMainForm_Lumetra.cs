@@ -109,10 +109,10 @@ namespace Lumetra_workspace
             // queue values, so fast mouse moves do not each trigger an update.
             lumetraPointerValueTimer.Start();
             lumetraShell.ActivateOwnedWorkspace();
-            // Open is enabled only when the current licence allows it. The derived documents start
-            // empty.
-            lumetraShell.SetCommandEnabled("open", LumetraLicenseService.Current.CanOpen);
+            // Open is enabled only when the current licence allows it; it is set after the idle
+            // state, which enables every file command. The derived documents start empty.
             lumetraShell.SetInteractionState(LumetraInteractionState.Idle);
+            lumetraShell.SetCommandEnabled("open", LumetraLicenseService.Current.CanOpen);
             lumetraShell.SetRoiTool(DocumentKind.Original, RoiToolKind.Rectangle, false);
             lumetraShell.ClearDocument(DocumentKind.Reflectance);
             lumetraShell.ClearDocument(DocumentKind.Analysis);

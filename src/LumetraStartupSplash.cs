@@ -44,7 +44,9 @@ namespace Lumetra_workspace
                 if (!File.Exists(imagePath)) return;
                 using (SplashImageForm window = new SplashImageForm(imagePath))
                 {
-                    var loop = new ApplicationContext();
+                    // The window is the loop's main form, so under Mono closing it ends this
+                    // thread's loop and not the main form's.
+                    var loop = new ApplicationContext(window);
                     window.FormClosed += (s, e) => loop.ExitThread();
                     // Reading Handle creates the window on this thread before it is published, so
                     // BeginInvoke from another thread can find a handle.
