@@ -79,7 +79,7 @@ namespace Lumetra_workspace
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, this.Width - 1), Math.Max(1, this.Height - 1)),
                 LumetraDpiMetrics.Scale(this, 7)))
-            using (Pen pen = new Pen(LumetraTheme.Border, this.DeviceDpi / 96f))
+            using (Pen pen = new Pen(LumetraTheme.Border, LumetraDpiMetrics.DeviceDpi(this) / 96f))
             {
                 e.Graphics.DrawPath(pen, path);
             }

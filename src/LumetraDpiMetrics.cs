@@ -17,16 +17,58 @@ namespace Lumetra_workspace
 
         internal static int Scale(Control control, int logicalPixels)
         {
-            int dpi = control == null || control.DeviceDpi <= 0 ? LogicalDpi : control.DeviceDpi;
+            int dpi = control == null || DeviceDpi(control) <= 0 ? LogicalDpi : DeviceDpi(control);
             // Never returns below 1, so a zero or negative logical size still yields one pixel; at
             // 144 DPI, 10 logical pixels become 15.
             return Math.Max(1, (int)Math.Round(logicalPixels * dpi / (double)LogicalDpi));
         }
 
+        /// <summary>
+        /// The control's DPI. Mono's Windows Forms has no Control.DeviceDpi; there every control is
+        /// taken to be at the logical 96 DPI.
+        /// </summary>
+        internal static int DeviceDpi(Control control)
+        {
+            if (!deviceDpiMissing)
+            {
+                try { return ReadDeviceDpi(control); }
+                catch (MissingMemberException) { deviceDpiMissing = true; }
+            }
+            return LogicalDpi;
+        }
+
+        /// <summary>
+        /// Mono's Windows Forms raises no DPI change events, so there the handler is not attached.
+        /// </summary>
+        internal static void AddDpiChangedAfterParent(Control control, EventHandler handler)
+        {
+            try { AttachDpiChangedAfterParent(control, handler); }
+            catch (MissingMemberException) { }
+        }
+
+        internal static void AddDpiChanged(Form form, Action handler)
+        {
+            try { AttachDpiChanged(form, handler); }
+            catch (MissingMemberException) { }
+            catch (TypeLoadException) { }
+        }
+
+        private static bool deviceDpiMissing;
+
+        // Kept apart so that a runtime without these members fails only when they are reached.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) { return control.DeviceDpi; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void AttachDpiChangedAfterParent(Control control, EventHandler handler) { control.DpiChangedAfterParent += handler; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void AttachDpiChanged(Form form, Action handler) { form.DpiChanged += (s, e) => handler(); }
+
         internal static Padding Scale(Control control, Padding logicalPadding)
         {
             // A missing control or non-positive DeviceDpi falls back to 96, giving a ratio of 1.
-            float ratio = (control == null || control.DeviceDpi <= 0 ? LogicalDpi : control.DeviceDpi) / (float)LogicalDpi;
+            float ratio = (control == null || DeviceDpi(control) <= 0 ? LogicalDpi : DeviceDpi(control)) / (float)LogicalDpi;
             return new Padding(
                 ScaleNonNegative(logicalPadding.Left, ratio),
                 ScaleNonNegative(logicalPadding.Top, ratio),
@@ -77,13 +119,13 @@ namespace Lumetra_workspace
             // An explicit authored DPI wins, so a form designed at another scale is converted to
             // logical units correctly.
             int captureDpi = (authoredDpi > 0) ? authoredDpi
-                           : (root.DeviceDpi > 0 ? root.DeviceDpi : LogicalDpi);
+                           : (DeviceDpi(root) > 0 ? DeviceDpi(root) : LogicalDpi);
             RegisterTree(root, captureDpi);
 
             // Apply is queued instead of run directly, so it runs after the handle and layout
             // settle; HandleCreated can fire again after handle recreation.
             root.HandleCreated += (s, e) => QueueApply(root);
-            root.DpiChangedAfterParent += (s, e) => QueueApply(root);
+            AddDpiChangedAfterParent(root, (s, e) => QueueApply(root));
         }
 
         private static void RegisterTree(Control control, int captureDpi)
@@ -115,7 +157,7 @@ namespace Lumetra_workspace
                     if (e.Control is Button addedButton)
                         addedButton.Cursor = Cursors.Hand;
                     // Inherit the nearest existing baseline when a control is added later.
-                    int inheritedDpi = control.DeviceDpi > 0 ? control.DeviceDpi : captureDpi;
+                    int inheritedDpi = DeviceDpi(control) > 0 ? DeviceDpi(control) : captureDpi;
                     RegisterTree(e.Control, inheritedDpi);
                 };
             }
@@ -147,7 +189,7 @@ namespace Lumetra_workspace
             {
                 return;
             }
-            int currentDpi = root.DeviceDpi > 0 ? root.DeviceDpi : LogicalDpi;
+            int currentDpi = DeviceDpi(root) > 0 ? DeviceDpi(root) : LogicalDpi;
             LayoutState state;
             if (!states.TryGetValue(root, out state))
             {
@@ -274,7 +316,7 @@ namespace Lumetra_workspace
             if (!states.TryGetValue(control, out state))
             {
                 // A control not seen during registration takes its current DPI as its baseline.
-                state = new LayoutState(control, control.DeviceDpi > 0 ? control.DeviceDpi : LogicalDpi);
+                state = new LayoutState(control, DeviceDpi(control) > 0 ? DeviceDpi(control) : LogicalDpi);
                 states.Add(control, state);
             }
 

@@ -62,7 +62,7 @@ namespace Lumetra_workspace
             else if (hovered) fill = close ? Color.FromArgb(196, 43, 28) : LumetraTheme.Hover;
             e.Graphics.Clear(fill);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
             float size = 10f * scale;
             float left = (Width - size) / 2f;
             float top = (Height - size) / 2f;
@@ -188,7 +188,7 @@ namespace Lumetra_workspace
             Graphics graphics = pevent.Graphics;
             graphics.Clear(BackColor);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
             Rectangle face = Rectangle.Inflate(ClientRectangle, -(int)Math.Round(1f * scale), -(int)Math.Round(3f * scale));
             Color text = Enabled ? ForeColor : Color.FromArgb(120, LumetraTheme.MutedText);
             Color icon = Enabled ? LumetraTheme.AccentLight : Color.FromArgb(110, LumetraTheme.MutedText);
@@ -355,7 +355,7 @@ namespace Lumetra_workspace
         {
             e.Graphics.Clear(BackColor);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
             float centerX = Width / 2f;
             float centerY = Height / 2f;
             float glow = 9f * scale;
@@ -399,7 +399,7 @@ namespace Lumetra_workspace
             Rectangle track = new Rectangle(0, (Height - trackHeight) / 2, Width - 1, trackHeight);
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(track, trackHeight / 2))
             using (SolidBrush fill = new SolidBrush(LumetraTheme.Titlebar))
-            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, DeviceDpi / 96f)))
+            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, LumetraDpiMetrics.DeviceDpi(this) / 96f)))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(outline, path);
