@@ -1,7 +1,8 @@
 namespace Lumetra_workspace
 {
     /// <summary>
-    /// Internal tool selection; mirrors the public RoiType members one for one.
+    /// Internal tool selection; mirrors the public RoiType members one for one, plus None (no
+    /// shape: the whole bounding box), kept last because tool names are saved in training files.
     /// </summary>
     internal enum RoiToolKind
     {
@@ -10,7 +11,8 @@ namespace Lumetra_workspace
         Circle,
         Polygon,
         Line,
-        Curve
+        Curve,
+        None
     }
 
     internal enum RoiSelectionMode

@@ -8,6 +8,48 @@ using System.Threading.Tasks;
 
 namespace Lumetra_workspace
 {
+    /// <summary>
+    /// Input to LumetraCalibrationWorkflow. The bands are 0-based source bands for the preview.
+    /// </summary>
+    internal sealed class LumetraCalibrationRequest
+    {
+        internal EnviLoader Sample { get; set; }
+        internal EnviLoader Dark { get; set; }
+        internal EnviLoader White { get; set; }
+        internal Rectangle? InSceneReference { get; set; }
+        internal CalibrationReferenceMode Mode { get; set; }
+        internal double ReferenceReflectance { get; set; }
+        internal ReferenceSpectrum ReferenceSpectrum { get; set; }
+        internal string OutputDataPath { get; set; }
+        internal int RedBand { get; set; }
+        internal int GreenBand { get; set; }
+        internal int BlueBand { get; set; }
+        internal DisplaySettings DisplaySettings { get; set; }
+    }
+
+    /// <summary>
+    /// Owns the reloaded output loader and its preview until Dispose or until ownership is handed
+    /// elsewhere.
+    /// </summary>
+    internal sealed class LumetraCalibrationResult
+    {
+        internal EnviLoader Loader { get; set; }
+        internal Bitmap Preview { get; set; }
+        internal string HeaderPath { get; set; }
+        internal string DataPath { get; set; }
+        internal int RedBand { get; set; }
+        internal int GreenBand { get; set; }
+        internal int BlueBand { get; set; }
+
+        internal void Dispose()
+        {
+            if (Preview != null) Preview.Dispose();
+            Preview = null;
+            if (Loader != null) Loader.CloseMemoryMap();
+            Loader = null;
+        }
+    }
+
     internal sealed class LumetraCalibrationWorkflow
     {
         private readonly CalibrationService calibrationService;
@@ -156,9 +198,9 @@ namespace Lumetra_workspace
                 throw new InvalidOperationException("먼저 영상에서 ROI를 선택하세요.");
             if (request.Settings == null) throw new ArgumentNullException(nameof(request.Settings));
 
-            // Every setting other than Unit and ZeroToOneHundred falls through to a 0..10000
+            // Every setting other than ZeroToOne and ZeroToOneHundred falls through to a 0..10000
             // scale.
-            double scale = request.Settings.ReflectanceScale == ReflectanceScaleKind.Unit
+            double scale = request.Settings.ReflectanceScale == ReflectanceScaleKind.ZeroToOne
                 ? 1.0
                 : request.Settings.ReflectanceScale == ReflectanceScaleKind.ZeroToOneHundred
                     ? 100.0

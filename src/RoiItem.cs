@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
-using Lumetra_workspace.Diagnostics;
 namespace Lumetra_workspace
 {
     /// <summary>
