@@ -413,8 +413,7 @@ namespace Lumetra_workspace
             private readonly byte* pointer;
             private readonly int samples, lines, bands, dataType, bytesPerSample;
             private readonly long headerOffset;
-            private readonly bool swap;
-            private readonly string interleave;
+            private readonly bool swap, bil;
             private int disposed;
 
             internal ReadSession(EnviHeader header, MemoryMappedViewAccessor accessor)
@@ -426,9 +425,9 @@ namespace Lumetra_workspace
                 samples = header.Samples; lines = header.Lines; bands = header.Bands;
                 dataType = header.DataType; bytesPerSample = BytesPerSample(header.DataType);
                 headerOffset = header.HeaderOffset;
-                interleave = header.Interleave;
                 swap = (header.ByteOrder == 1) == BitConverter.IsLittleEndian;
-                IsBip = interleave == "BIP";
+                IsBip = header.Interleave == "BIP";
+                bil = header.Interleave == "BIL";
             }
 
             public bool IsBip { get; private set; }
@@ -437,8 +436,8 @@ namespace Lumetra_workspace
             {
                 if ((uint)x >= (uint)samples || (uint)y >= (uint)lines || (uint)band >= (uint)bands)
                     throw new ArgumentOutOfRangeException(null, "좌표 또는 밴드가 영상 범위를 벗어났습니다.");
-                long index = interleave == "BIP" ? ((long)y * samples + x) * bands + band
-                    : interleave == "BIL" ? ((long)y * bands + band) * samples + x
+                long index = IsBip ? ((long)y * samples + x) * bands + band
+                    : bil ? ((long)y * bands + band) * samples + x
                     : ((long)band * lines + y) * samples + x;
                 return Read(pointer + headerOffset + index * bytesPerSample);
             }
