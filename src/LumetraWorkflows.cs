@@ -8,48 +8,6 @@ using System.Threading.Tasks;
 
 namespace Lumetra_workspace
 {
-    /// <summary>
-    /// Input to LumetraCalibrationWorkflow. The bands are 0-based source bands for the preview.
-    /// </summary>
-    internal sealed class LumetraCalibrationRequest
-    {
-        internal EnviLoader Sample { get; set; }
-        internal EnviLoader Dark { get; set; }
-        internal EnviLoader White { get; set; }
-        internal Rectangle? InSceneReference { get; set; }
-        internal CalibrationReferenceMode Mode { get; set; }
-        internal double ReferenceReflectance { get; set; }
-        internal ReferenceSpectrum ReferenceSpectrum { get; set; }
-        internal string OutputDataPath { get; set; }
-        internal int RedBand { get; set; }
-        internal int GreenBand { get; set; }
-        internal int BlueBand { get; set; }
-        internal DisplaySettings DisplaySettings { get; set; }
-    }
-
-    /// <summary>
-    /// Owns the reloaded output loader and its preview until Dispose or until ownership is handed
-    /// elsewhere.
-    /// </summary>
-    internal sealed class LumetraCalibrationResult
-    {
-        internal EnviLoader Loader { get; set; }
-        internal Bitmap Preview { get; set; }
-        internal string HeaderPath { get; set; }
-        internal string DataPath { get; set; }
-        internal int RedBand { get; set; }
-        internal int GreenBand { get; set; }
-        internal int BlueBand { get; set; }
-
-        internal void Dispose()
-        {
-            if (Preview != null) Preview.Dispose();
-            Preview = null;
-            if (Loader != null) Loader.CloseMemoryMap();
-            Loader = null;
-        }
-    }
-
     internal sealed class LumetraCalibrationWorkflow
     {
         private readonly CalibrationService calibrationService;
