@@ -8,6 +8,8 @@ namespace Lumetra_workspace
 {
     internal sealed class LumetraImageViewport : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private const float MinZoom = 0.05f;
         private const float MaxZoom = 32f;
         private const float ZoomStep = 1.1f;

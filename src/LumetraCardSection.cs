@@ -11,6 +11,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraCardSection : Panel
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly Control content;
         private readonly Button header;
         private bool expanded;

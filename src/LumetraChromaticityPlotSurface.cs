@@ -12,6 +12,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraChromaticityPlotSurface : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private static readonly PointF[] SpectralLocus = ColorimetryCalculator.GetCie1931SpectralLocus();
         private Bitmap colorPlane;
         private Size colorPlaneSize;

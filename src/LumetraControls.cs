@@ -33,6 +33,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraFlatButton : Button
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private int cornerRadius;
         private bool hovered;
         private bool pressed;
@@ -133,6 +135,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class RoundedPanel : Panel
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         internal RoundedPanel()
         {
             Dock = DockStyle.Fill;

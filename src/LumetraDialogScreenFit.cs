@@ -54,7 +54,7 @@ namespace Lumetra_workspace
                 catch (InvalidOperationException) { }
             };
             dialog.Shown += (s, e) => queueFit();
-            dialog.DpiChanged += (s, e) => queueFit();
+            LumetraDpiMetrics.AddDpiChanged(dialog, queueFit);
         }
     }
 }

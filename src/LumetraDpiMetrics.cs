@@ -15,9 +15,39 @@ namespace Lumetra_workspace
     {
         internal const int LogicalDpi = 96;
 
+        // Mono's Windows Forms has none of the per-monitor DPI members (DeviceDpi, DpiChanged,
+        // DpiChangedAfterParent). They are touched only where the running framework has them, each
+        // from a method of its own so that the JIT never meets the missing member; elsewhere every
+        // control reports the logical 96 DPI.
+        private static readonly bool HasDeviceDpi = typeof(Control).GetProperty("DeviceDpi") != null;
+
+        internal static int GetDeviceDpi(Control control)
+        {
+            return control != null && HasDeviceDpi ? ReadDeviceDpi(control) : LogicalDpi;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int ReadDeviceDpi(Control control) => control.DeviceDpi;
+
+        internal static void AddDpiChangedAfterParent(Control control, EventHandler handler)
+        {
+            if (HasDeviceDpi) SubscribeDpiChangedAfterParent(control, handler);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SubscribeDpiChangedAfterParent(Control control, EventHandler handler) => control.DpiChangedAfterParent += handler;
+
+        internal static void AddDpiChanged(Form form, Action handler)
+        {
+            if (HasDeviceDpi) SubscribeDpiChanged(form, handler);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void SubscribeDpiChanged(Form form, Action handler) => form.DpiChanged += (s, e) => handler();
+
         internal static int Scale(Control control, int logicalPixels)
         {
-            int dpi = control == null || control.DeviceDpi <= 0 ? LogicalDpi : control.DeviceDpi;
+            int dpi = control == null || GetDeviceDpi(control) <= 0 ? LogicalDpi : GetDeviceDpi(control);
             // Never returns below 1, so a zero or negative logical size still yields one pixel; at
             // 144 DPI, 10 logical pixels become 15.
             return Math.Max(1, (int)Math.Round(logicalPixels * dpi / (double)LogicalDpi));
@@ -26,7 +56,7 @@ namespace Lumetra_workspace
         internal static Padding Scale(Control control, Padding logicalPadding)
         {
             // A missing control or non-positive DeviceDpi falls back to 96, giving a ratio of 1.
-            float ratio = (control == null || control.DeviceDpi <= 0 ? LogicalDpi : control.DeviceDpi) / (float)LogicalDpi;
+            float ratio = (control == null || GetDeviceDpi(control) <= 0 ? LogicalDpi : GetDeviceDpi(control)) / (float)LogicalDpi;
             return new Padding(
                 ScaleNonNegative(logicalPadding.Left, ratio),
                 ScaleNonNegative(logicalPadding.Top, ratio),
@@ -77,13 +107,13 @@ namespace Lumetra_workspace
             // An explicit authored DPI wins, so a form designed at another scale is converted to
             // logical units correctly.
             int captureDpi = (authoredDpi > 0) ? authoredDpi
-                           : (root.DeviceDpi > 0 ? root.DeviceDpi : LogicalDpi);
+                           : (GetDeviceDpi(root) > 0 ? GetDeviceDpi(root) : LogicalDpi);
             RegisterTree(root, captureDpi);
 
             // Apply is queued instead of run directly, so it runs after the handle and layout
             // settle; HandleCreated can fire again after handle recreation.
             root.HandleCreated += (s, e) => QueueApply(root);
-            root.DpiChangedAfterParent += (s, e) => QueueApply(root);
+            AddDpiChangedAfterParent(root, (s, e) => QueueApply(root));
         }
 
         private static void RegisterTree(Control control, int captureDpi)
@@ -115,7 +145,7 @@ namespace Lumetra_workspace
                     if (e.Control is Button addedButton)
                         addedButton.Cursor = Cursors.Hand;
                     // Inherit the nearest existing baseline when a control is added later.
-                    int inheritedDpi = control.DeviceDpi > 0 ? control.DeviceDpi : captureDpi;
+                    int inheritedDpi = GetDeviceDpi(control) > 0 ? GetDeviceDpi(control) : captureDpi;
                     RegisterTree(e.Control, inheritedDpi);
                 };
             }
@@ -147,7 +177,7 @@ namespace Lumetra_workspace
             {
                 return;
             }
-            int currentDpi = root.DeviceDpi > 0 ? root.DeviceDpi : LogicalDpi;
+            int currentDpi = GetDeviceDpi(root) > 0 ? GetDeviceDpi(root) : LogicalDpi;
             LayoutState state;
             if (!states.TryGetValue(root, out state))
             {
@@ -274,7 +304,7 @@ namespace Lumetra_workspace
             if (!states.TryGetValue(control, out state))
             {
                 // A control not seen during registration takes its current DPI as its baseline.
-                state = new LayoutState(control, control.DeviceDpi > 0 ? control.DeviceDpi : LogicalDpi);
+                state = new LayoutState(control, GetDeviceDpi(control) > 0 ? GetDeviceDpi(control) : LogicalDpi);
                 states.Add(control, state);
             }
 

@@ -391,7 +391,7 @@ namespace Lumetra_workspace
             ConfigureDefaultCommands();
             // Metrics are scaled only after the handle exists, because gz needs the control's DPI.
             HandleCreated += (s, e) => ApplyDpiLayoutMetrics();
-            DpiChangedAfterParent += (s, e) => QueueDpiLayoutRefresh();
+            LumetraDpiMetrics.AddDpiChangedAfterParent(this, (s, e) => QueueDpiLayoutRefresh());
         }
 
         /// <summary>

@@ -11,6 +11,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class WindowButtonControl : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly string glyph;
         private bool hovered;
         private bool pressed;
@@ -108,6 +110,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraIconButton : Button
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private string glyph;
         private bool selected;
         private bool hovered;
@@ -335,6 +339,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class StatusLed : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private Color color = Color.FromArgb(69, 220, 105);
 
         internal StatusLed()
@@ -374,6 +380,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraProgressBar : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private int value;
 
         internal LumetraProgressBar()

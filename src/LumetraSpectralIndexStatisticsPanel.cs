@@ -483,6 +483,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraIndexHistogramSurface : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         internal string Message { get { return message; } set { message = value; Invalidate(); } }
 
         private string message;

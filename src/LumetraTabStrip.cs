@@ -12,6 +12,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraTabStrip : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly TabControl target;
         private readonly List<Rectangle> tabBounds = new List<Rectangle>();
         private readonly ToolTip tabToolTip = new ToolTip { ShowAlways = true };

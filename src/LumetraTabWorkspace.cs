@@ -12,6 +12,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraTabWorkspace : Panel
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly TabControl target;
         private readonly Dictionary<TabPage, Panel> pages = new Dictionary<TabPage, Panel>();
         private readonly Panel pageHost;
