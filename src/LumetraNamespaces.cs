@@ -1,4 +1,12 @@
-// Namespace imported by using directives in the form and ROI files; it declares no types.
+// Namespaces imported by using directives in the form, ROI and calibration files; they declare no types.
 namespace Lumetra_workspace.Diagnostics
+{
+}
+
+namespace Lumetra_workspace.Utilities
+{
+}
+
+namespace Lumetra
 {
 }
