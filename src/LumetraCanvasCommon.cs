@@ -8,6 +8,8 @@ namespace Lumetra_workspace
 {
     internal sealed class LumetraImageViewport : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private const float MinZoom = 0.05f;
         private const float MaxZoom = 32f;
         private const float ZoomStep = 1.1f;
@@ -190,7 +192,7 @@ namespace Lumetra_workspace
             // later drawing on the same Graphics, including the capture bitmap.
             GraphicsState state = e.Graphics.Save();
             ApplyImageTransform(e.Graphics);
-            float dpiScale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
+            float dpiScale = DeviceDpi / 96f;
             e.Graphics.DrawImage(image, 0, 0, image.Width, image.Height);
 
             if (gridOverlayEnabled) DrawGrid(e.Graphics, image.Width, image.Height);
@@ -314,7 +316,7 @@ namespace Lumetra_workspace
                 graphics.FillRectangle(fill, bounds);
             }
 
-            float dpiScale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
+            float dpiScale = DeviceDpi / 96f;
             using (Pen highlight = new Pen(Color.FromArgb(235, 20, 24, 28),
                 Math.Max(3f, 5f * dpiScale / CurrentScale())))
             {
@@ -352,7 +354,7 @@ namespace Lumetra_workspace
 
         private void DrawGrid(Graphics graphics, int width, int height)
         {
-            using (Pen pen = new Pen(Color.FromArgb(100, LumetraTheme.AccentLight), Math.Max(1f, LumetraDpiMetrics.DeviceDpi(this) / 96f / CurrentScale())))
+            using (Pen pen = new Pen(Color.FromArgb(100, LumetraTheme.AccentLight), Math.Max(1f, DeviceDpi / 96f / CurrentScale())))
             {
                 for (int i = 1; i < 10; i++)
                 {

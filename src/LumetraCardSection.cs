@@ -11,6 +11,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraCardSection : Panel
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly Control content;
         private readonly Button header;
         private bool expanded;
@@ -79,7 +81,7 @@ namespace Lumetra_workspace
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, this.Width - 1), Math.Max(1, this.Height - 1)),
                 LumetraDpiMetrics.Scale(this, 7)))
-            using (Pen pen = new Pen(LumetraTheme.Border, LumetraDpiMetrics.DeviceDpi(this) / 96f))
+            using (Pen pen = new Pen(LumetraTheme.Border, this.DeviceDpi / 96f))
             {
                 e.Graphics.DrawPath(pen, path);
             }

@@ -33,6 +33,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraFlatButton : Button
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private int cornerRadius;
         private bool hovered;
         private bool pressed;
@@ -110,7 +112,7 @@ namespace Lumetra_workspace
                 border = Color.FromArgb(90, border);
                 text = Color.FromArgb(140, LumetraTheme.MutedText);
             }
-            float penWidth = Math.Max(1f, LumetraDpiMetrics.DeviceDpi(this) / 96f);
+            float penWidth = Math.Max(1f, DeviceDpi / 96f);
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, Width - 1), Math.Max(1, Height - 1)),
                 LumetraDpiMetrics.Scale(this, cornerRadius)))
@@ -133,6 +135,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class RoundedPanel : Panel
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         internal RoundedPanel()
         {
             Dock = DockStyle.Fill;
@@ -161,7 +165,7 @@ namespace Lumetra_workspace
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Width - 1, Height - 1), LumetraDpiMetrics.Scale(this, 7)))
-            using (Pen outline = new Pen(LumetraTheme.Border, LumetraDpiMetrics.DeviceDpi(this) / 96f))
+            using (Pen outline = new Pen(LumetraTheme.Border, DeviceDpi / 96f))
             {
                 e.Graphics.DrawPath(outline, path);
             }

@@ -11,6 +11,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class WindowButtonControl : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private readonly string glyph;
         private bool hovered;
         private bool pressed;
@@ -62,7 +64,7 @@ namespace Lumetra_workspace
             else if (hovered) fill = close ? Color.FromArgb(196, 43, 28) : LumetraTheme.Hover;
             e.Graphics.Clear(fill);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
+            float scale = DeviceDpi / 96f;
             float size = 10f * scale;
             float left = (Width - size) / 2f;
             float top = (Height - size) / 2f;
@@ -108,6 +110,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraIconButton : Button
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private string glyph;
         private bool selected;
         private bool hovered;
@@ -188,7 +192,7 @@ namespace Lumetra_workspace
             Graphics graphics = pevent.Graphics;
             graphics.Clear(BackColor);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
+            float scale = DeviceDpi / 96f;
             Rectangle face = Rectangle.Inflate(ClientRectangle, -(int)Math.Round(1f * scale), -(int)Math.Round(3f * scale));
             Color text = Enabled ? ForeColor : Color.FromArgb(120, LumetraTheme.MutedText);
             Color icon = Enabled ? LumetraTheme.AccentLight : Color.FromArgb(110, LumetraTheme.MutedText);
@@ -335,6 +339,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class StatusLed : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private Color color = Color.FromArgb(69, 220, 105);
 
         internal StatusLed()
@@ -355,7 +361,7 @@ namespace Lumetra_workspace
         {
             e.Graphics.Clear(BackColor);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = LumetraDpiMetrics.DeviceDpi(this) / 96f;
+            float scale = DeviceDpi / 96f;
             float centerX = Width / 2f;
             float centerY = Height / 2f;
             float glow = 9f * scale;
@@ -374,6 +380,8 @@ namespace Lumetra_workspace
     /// </summary>
     internal sealed class LumetraProgressBar : Control
     {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
         private int value;
 
         internal LumetraProgressBar()
@@ -399,7 +407,7 @@ namespace Lumetra_workspace
             Rectangle track = new Rectangle(0, (Height - trackHeight) / 2, Width - 1, trackHeight);
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(track, trackHeight / 2))
             using (SolidBrush fill = new SolidBrush(LumetraTheme.Titlebar))
-            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, LumetraDpiMetrics.DeviceDpi(this) / 96f)))
+            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, DeviceDpi / 96f)))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(outline, path);
