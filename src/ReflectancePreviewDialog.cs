@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using System.Windows.Forms.DataVisualization.Charting;
+using Lumetra;
 
 namespace Lumetra_workspace
 {
@@ -14,7 +14,7 @@ namespace Lumetra_workspace
         internal ReferenceSpectrum SelectedSpectrum { get; private set; }
         private readonly ComboBox sheet = Selector(), orientation = Selector(), waveUnit = Selector(), reflectanceUnit = Selector();
         private readonly DataGridView table;
-        private readonly Chart graph;
+        private readonly LumetraSpectrumChartHost graph;
         private readonly Label summary;
         private readonly Button apply;
         private readonly EnviHeader imageHeader;
@@ -58,12 +58,7 @@ namespace Lumetra_workspace
             // points.
             foreach (DataGridViewColumn c in table.Columns) c.SortMode = DataGridViewColumnSortMode.NotSortable;
             split.Panel1.Controls.Add(table);
-            graph = new Chart { Dock = DockStyle.Fill, BackColor = LumetraTheme.Panel, BorderlineWidth = 0 };
-            var area = new ChartArea("reference") { BackColor = LumetraTheme.Panel }; area.AxisX.Title = "파장 (nm)"; area.AxisY.Title = "반사율 (0–1)"; area.AxisY.Minimum = 0; area.AxisY.Maximum = 1; area.AxisY.Interval = 0.2;
-            foreach (Axis a in new Axis[] { area.AxisX, area.AxisY }) { a.LineColor = LumetraTheme.MutedText; a.LabelStyle.ForeColor = LumetraTheme.MutedText; a.TitleForeColor = LumetraTheme.Text; a.MajorGrid.LineColor = Color.FromArgb(30, 65, 80); a.MajorTickMark.LineColor = LumetraTheme.MutedText; }
-            graph.ChartAreas.Add(area);
-            var points = new Series("기준 반사율 · 선형 보간") { ChartType = SeriesChartType.Line, Color = Color.FromArgb(0, 187, 226), BorderWidth = 2, MarkerStyle = MarkerStyle.Circle, MarkerSize = 4, ToolTip = "#VALX{0.###} nm / #VALY{0.######}" };
-            graph.Series.Add(points); graph.Legends.Add(new Legend { Docking = Docking.Top, ForeColor = LumetraTheme.Text, BackColor = Color.Transparent });
+            graph = new LumetraSpectrumChartHost { Dock = DockStyle.Fill };
             split.Panel2.Controls.Add(graph);
             summary = new Label { Dock = DockStyle.Fill, Padding = new Padding(3, 8, 3, 2), ForeColor = LumetraTheme.MutedText }; layout.Controls.Add(summary, 0, 3);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
@@ -118,7 +113,7 @@ namespace Lumetra_workspace
             if (updating) return;
             // Everything from the last parse is cleared first, and Apply stays off until a parse
             // fully succeeds. A failed refresh can then never leave an older spectrum selected.
-            SelectedSpectrum = null; apply.Enabled = false; table.Rows.Clear(); graph.Series[0].Points.Clear(); graph.ChartAreas[0].AxisX.StripLines.Clear();
+            SelectedSpectrum = null; apply.Enabled = false; table.Rows.Clear(); graph.SetSeries(null); graph.SetHighlight(double.NaN, double.NaN);
             try
             {
                 var spectrum = file.Parse(sheet.SelectedIndex, orientation.SelectedIndex, waveUnit.SelectedIndex, reflectanceUnit.SelectedIndex);
@@ -126,10 +121,8 @@ namespace Lumetra_workspace
                 // Wavelengths and applied values use invariant "G10", so the decimal separator
                 // does not depend on the user's locale. The original cell value is shown as Parse
                 // returned it.
-                for (int i = 0; i < spectrum.Wavelengths.Count; i++) { table.Rows.Add(spectrum.Wavelengths[i].ToString("G10", CultureInfo.InvariantCulture), spectrum.OriginalValues[i], spectrum.Reflectances[i].ToString("G10", CultureInfo.InvariantCulture)); graph.Series[0].Points.AddXY(spectrum.Wavelengths[i], spectrum.Reflectances[i]); }
-                // The X axis is pinned to the first and last reference wavelength. This assumes
-                // the parsed wavelengths are in order, which Parse is expected to ensure.
-                graph.ChartAreas[0].AxisX.Minimum = spectrum.Wavelengths.First(); graph.ChartAreas[0].AxisX.Maximum = spectrum.Wavelengths.Last();
+                for (int i = 0; i < spectrum.Wavelengths.Count; i++) { table.Rows.Add(spectrum.Wavelengths[i].ToString("G10", CultureInfo.InvariantCulture), spectrum.OriginalValues[i], spectrum.Reflectances[i].ToString("G10", CultureInfo.InvariantCulture)); }
+                graph.SetSeries(new[] { new SpectrumSeriesData("기준 반사율 · 선형 보간", Color.FromArgb(0, 187, 226), spectrum.Wavelengths.ToArray(), spectrum.Reflectances.ToArray()) });
                 CalibrationBandPlan plan = CalibrationBandPlan.Create(imageHeader, spectrum, 1.0);
                 double multiplier = CalibrationBandPlan.WavelengthMultiplier(imageHeader.WavelengthUnit);
                 // Output band wavelengths are scaled to nm with the header's unit multiplier, so
@@ -138,7 +131,7 @@ namespace Lumetra_workspace
                 double outMin = plan.SourceBands.Min(b => imageHeader.Wavelength[b] * multiplier), outMax = plan.SourceBands.Max(b => imageHeader.Wavelength[b] * multiplier);
                 // The strip starts at outMin and is outMax − outMin wide, so it covers exactly the
                 // output wavelength range on the chart.
-                graph.ChartAreas[0].AxisX.StripLines.Add(new StripLine { IntervalOffset = outMin, StripWidth = outMax - outMin, BackColor = Color.FromArgb(45, 65, 220, 120) });
+                graph.SetHighlight(outMin, outMax);
                 summary.ForeColor = LumetraTheme.Text;
                 summary.Text = string.Format(CultureInfo.InvariantCulture, "기준: {0:G8}–{1:G8} nm / {2}개 · {3}\n영상: {4:G8}–{5:G8} nm / {6}밴드 → 출력: {7:G8}–{8:G8} nm / {9}밴드 ({10}개 제외)\n선형 보간 · 원본 밴드 간격 유지 · 음영: 출력 파장 영역\n{11}",
                     spectrum.Wavelengths.First(), spectrum.Wavelengths.Last(), spectrum.Wavelengths.Count, (spectrum.Layout == "vertical" ? "세로 2열" : "가로 2행") + " · " + (spectrum.InputReflectanceUnit.StartsWith("%") ? "% → 0–1" : "0–1"),
