@@ -156,9 +156,9 @@ namespace Lumetra_workspace
                 throw new InvalidOperationException("먼저 영상에서 ROI를 선택하세요.");
             if (request.Settings == null) throw new ArgumentNullException(nameof(request.Settings));
 
-            // Every setting other than Unit and ZeroToOneHundred falls through to a 0..10000
+            // Every setting other than ZeroToOne and ZeroToOneHundred falls through to a 0..10000
             // scale.
-            double scale = request.Settings.ReflectanceScale == ReflectanceScaleKind.Unit
+            double scale = request.Settings.ReflectanceScale == ReflectanceScaleKind.ZeroToOne
                 ? 1.0
                 : request.Settings.ReflectanceScale == ReflectanceScaleKind.ZeroToOneHundred
                     ? 100.0
