@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
+using Lumetra_workspace.Workflows;
 
 namespace Lumetra_workspace
 {

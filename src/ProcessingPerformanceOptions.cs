@@ -17,6 +17,12 @@ namespace Lumetra_workspace
         private const double MaximumBudgetMb = 1024.0;
 
         /// <summary>
+        /// The most workers a job may use, set in the performance settings for the rest of the
+        /// run; 0 lets every processor work.
+        /// </summary>
+        internal static int WorkerLimit { get; set; }
+
+        /// <summary>
         /// A block holds unitValueCount floats per line, kept twice (as floats and as bytes), so
         /// about 8 bytes per value; a quarter of the free memory, at most 1 GB, is used. The result
         /// is between 1 and lines, and the byte buffer stays below 2 GB.
@@ -29,7 +35,8 @@ namespace Lumetra_workspace
             long blockLines = (long)(budgetMb * 1024.0 * 1024.0 / (unit * 8.0));
             blockLines = Math.Min(blockLines, int.MaxValue / (unit * sizeof(float)));
             blockLines = Math.Max(1L, Math.Min(Math.Max(1, lines), blockLines));
-            return new ProcessingOptionsSnapshot((int)blockLines, Math.Max(1, Environment.ProcessorCount));
+            int workers = WorkerLimit > 0 ? Math.Min(WorkerLimit, Environment.ProcessorCount) : Environment.ProcessorCount;
+            return new ProcessingOptionsSnapshot((int)blockLines, Math.Max(1, workers));
         }
 
         /// <summary>
