@@ -1129,6 +1129,9 @@ namespace Lumetra_workspace
                     MessageBoxIcon.Information);
                 return;
             }
+            // Version 0 passes as "any version"; the ROIs are tied to the version open now, so
+            // they show on it and are dropped with it.
+            version = GetLumetraState(kind).Version;
             string path;
             using (var dialog = new OpenFileDialog())
             {
