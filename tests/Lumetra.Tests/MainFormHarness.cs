@@ -8,6 +8,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
+// Windows Forms under Mono draws through one libgdiplus and fontconfig, which crash when two test
+// threads paint at once, so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Lumetra_workspace.Tests
 {
     /// <summary>
@@ -47,6 +51,7 @@ namespace Lumetra_workspace.Tests
             Exception failure = null;
             var thread = new Thread(() =>
             {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 context = new PumpContext();
                 SynchronizationContext.SetSynchronizationContext(context);
                 try { body(); }
@@ -119,7 +124,8 @@ namespace Lumetra_workspace.Tests
                     continue;
                 }
                 if (owner == null) Dialogs.Add(open.Text);
-                open.DialogResult = owner == null ? DialogResult.OK : DialogResult.Cancel;
+                if (owner == null && open.AcceptButton != null) open.AcceptButton.PerformClick();
+                else open.DialogResult = owner == null ? DialogResult.OK : DialogResult.Cancel;
             }
         }
 
