@@ -19,7 +19,6 @@ namespace Lumetra_workspace
         private readonly LumetraTabWorkspace tabWorkspace;
         private readonly TabPage classificationPage;
         private readonly Dictionary<TabPage, Control> exportActions = new Dictionary<TabPage, Control>();
-        private readonly List<Control> exportButtons = new List<Control>();
         private readonly List<ToolStripItem> trainingExportItems = new List<ToolStripItem>();
         private readonly Dictionary<DocumentKind, SpectrumResultSnapshot> spectra = new Dictionary<DocumentKind, SpectrumResultSnapshot>();
         private readonly Dictionary<DocumentKind, ColorResultSnapshot> colorResults = new Dictionary<DocumentKind, ColorResultSnapshot>();
@@ -319,7 +318,7 @@ namespace Lumetra_workspace
             statisticsPanel.SetInteractionState(state);
             classificationPanel.SetInteractionState(state);
             colorCalculateButton.Enabled = state.AllowAnalysisCommands;
-            foreach (Control button in exportButtons) button.Enabled = state.AllowAnalysisCommands;
+            foreach (Control button in exportActions.Values) button.Enabled = state.AllowAnalysisCommands;
         }
 
         internal void SetSpectralIndexStatus(string indexName, string status)
@@ -595,7 +594,8 @@ namespace Lumetra_workspace
                 BackColor = LumetraTheme.Titlebar,
                 ForeColor = LumetraTheme.Text,
                 Font = LumetraTypography.Body,
-                ShowImageMargin = false
+                ShowImageMargin = false,
+                Renderer = new DarkToolStripRenderer()
             };
             for (int i = 0; i < kinds.Length; i++)
             {
@@ -617,10 +617,10 @@ namespace Lumetra_workspace
                 TabStop = false,
                 FlatAppearance = { BorderColor = LumetraTheme.Border, MouseOverBackColor = LumetraTheme.Hover }
             };
-            button.Click += delegate { menu.Show(button, new Point(0, button.Height)); };
+            // The menu opens leftwards under the button, which sits at the right edge of the pane.
+            button.Click += delegate { menu.Show(button, new Point(button.Width, button.Height), ToolStripDropDownDirection.BelowLeft); };
             tabWorkspace.AddHeaderAction(button);
             exportActions[page] = button;
-            exportButtons.Add(button);
         }
 
         private static LumetraComboBox CreateCombo(params string[] items)
