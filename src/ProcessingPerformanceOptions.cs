@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Lumetra_workspace.Workflows;
 
 namespace Lumetra_workspace
@@ -46,32 +45,13 @@ namespace Lumetra_workspace
         {
             try
             {
-                var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx)) };
-                return GlobalMemoryStatusEx(ref status) ? status.AvailablePhysical / (1024.0 * 1024.0) : 0.0;
+                return new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / (1024.0 * 1024.0);
             }
             catch (Exception)
             {
                 return 0.0;
             }
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MemoryStatusEx
-        {
-            internal uint Length;
-            internal uint MemoryLoad;
-            internal ulong TotalPhysical;
-            internal ulong AvailablePhysical;
-            internal ulong TotalPageFile;
-            internal ulong AvailablePageFile;
-            internal ulong TotalVirtual;
-            internal ulong AvailableVirtual;
-            internal ulong AvailableExtendedVirtual;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
     }
 }
 
