@@ -18,7 +18,7 @@ namespace Lumetra_workspace
             MaximizeBox = false;
             MinimizeBox = false;
             ShowInTaskbar = false;
-            ClientSize = new Size(420, 214);
+            ClientSize = new Size(420, 228);
             AutoScaleDimensions = new SizeF(96F, 96F);
             AutoScaleMode = AutoScaleMode.Dpi;
             BackColor = LumetraTheme.AppBackground;
@@ -41,12 +41,12 @@ namespace Lumetra_workspace
             Controls.Add(new Label
             {
                 Text = "ENVI 초분광 영상의 표시, ROI 스펙트럼, 반사율 보정, 색좌표, 분광지수와 SAM 분류",
-                Location = new Point(24, 142), Size = new Size(372, 20), AutoEllipsis = true,
+                Location = new Point(24, 142), Size = new Size(372, 36),
                 Font = LumetraTypography.BodySmall, ForeColor = LumetraTheme.MutedText
             });
             var closeButton = new LumetraFlatButton
             {
-                Text = "닫기", Location = new Point(296, 172), Size = new Size(100, 31),
+                Text = "닫기", Location = new Point(296, 186), Size = new Size(100, 31),
                 BackColor = LumetraTheme.Titlebar, ForeColor = LumetraTheme.Text,
                 Font = LumetraTypography.ActionButton, FlatStyle = FlatStyle.Flat, CornerRadius = 5,
                 FlatAppearance = { BorderColor = LumetraTheme.Border, MouseOverBackColor = LumetraTheme.Hover },
