@@ -946,8 +946,8 @@ namespace Lumetra_workspace
             int legendHeight = 56;
             int width = Math.Max(image.Width, 320);
             var export = new Bitmap(width, image.Height + legendHeight, PixelFormat.Format24bppRgb);
+            Font font = LumetraTypography.ChartLabel;
             using (Graphics graphics = Graphics.FromImage(export))
-            using (var font = new Font("Segoe UI", 9F))
             using (var textBrush = new SolidBrush(LumetraTheme.Text))
             {
                 graphics.Clear(LumetraTheme.AppBackground);
