@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using Lumetra_workspace.Workflows;
 
 namespace Lumetra_workspace
@@ -17,6 +16,12 @@ namespace Lumetra_workspace
         private const double MaximumBudgetMb = 1024.0;
 
         /// <summary>
+        /// The most workers a job may use, set in the performance settings for the rest of the
+        /// run; 0 lets every processor work.
+        /// </summary>
+        internal static int WorkerLimit { get; set; }
+
+        /// <summary>
         /// A block holds unitValueCount floats per line, kept twice (as floats and as bytes), so
         /// about 8 bytes per value; a quarter of the free memory, at most 1 GB, is used. The result
         /// is between 1 and lines, and the byte buffer stays below 2 GB.
@@ -29,7 +34,8 @@ namespace Lumetra_workspace
             long blockLines = (long)(budgetMb * 1024.0 * 1024.0 / (unit * 8.0));
             blockLines = Math.Min(blockLines, int.MaxValue / (unit * sizeof(float)));
             blockLines = Math.Max(1L, Math.Min(Math.Max(1, lines), blockLines));
-            return new ProcessingOptionsSnapshot((int)blockLines, Math.Max(1, Environment.ProcessorCount));
+            int workers = WorkerLimit > 0 ? Math.Min(WorkerLimit, Environment.ProcessorCount) : Environment.ProcessorCount;
+            return new ProcessingOptionsSnapshot((int)blockLines, Math.Max(1, workers));
         }
 
         /// <summary>
@@ -39,32 +45,13 @@ namespace Lumetra_workspace
         {
             try
             {
-                var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf(typeof(MemoryStatusEx)) };
-                return GlobalMemoryStatusEx(ref status) ? status.AvailablePhysical / (1024.0 * 1024.0) : 0.0;
+                return new Microsoft.VisualBasic.Devices.ComputerInfo().AvailablePhysicalMemory / (1024.0 * 1024.0);
             }
             catch (Exception)
             {
                 return 0.0;
             }
         }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MemoryStatusEx
-        {
-            internal uint Length;
-            internal uint MemoryLoad;
-            internal ulong TotalPhysical;
-            internal ulong AvailablePhysical;
-            internal ulong TotalPageFile;
-            internal ulong AvailablePageFile;
-            internal ulong TotalVirtual;
-            internal ulong AvailableVirtual;
-            internal ulong AvailableExtendedVirtual;
-        }
-
-        [DllImport("kernel32.dll", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx buffer);
     }
 }
 
