@@ -521,7 +521,7 @@ namespace Lumetra_workspace
 
         private Control BuildCalibrationContent()
         {
-            TableLayoutPanel table = CreateCardTable(8, 32, 62F, 96F);
+            TableLayoutPanel table = CreateCardTable(8, 32, 56F, 54F);
             AddRow(table, 0, "방식", calibrationModeCombo);
             AddRow(table, 1, "Dark", CreatePair(darkButton, clearDarkButton), darkValue);
             AddRow(table, 2, "White", whiteButton, whiteValue);
