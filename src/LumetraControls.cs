@@ -27,36 +27,13 @@ namespace Lumetra_workspace
     }
 
     /// <summary>
-    /// A flat Button painted as a rounded rectangle: BackColor fill (the hover or pressed colour
-    /// of FlatAppearance while the pointer is over it), FlatAppearance.BorderColor outline and
-    /// centred text. Disabled buttons are drawn dimmed.
+    /// A custom-painted Button that follows the pointer, so that its painting can show the hover
+    /// and pressed states; disabling it clears both.
     /// </summary>
-    internal sealed class LumetraFlatButton : Button
+    internal abstract class LumetraPressableButton : Button
     {
-        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
-
-        private int cornerRadius;
-        private bool hovered;
-        private bool pressed;
-
-        internal LumetraFlatButton()
-        {
-            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
-                ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
-            // FlatAppearance colours apply only to flat buttons, so every creator gets Flat.
-            FlatStyle = FlatStyle.Flat;
-            UseVisualStyleBackColor = false;
-            Cursor = Cursors.Hand;
-        }
-
-        /// <summary>
-        /// Corner radius in logical pixels, scaled with the control's DPI when painted.
-        /// </summary>
-        internal int CornerRadius
-        {
-            get { return cornerRadius; }
-            set { cornerRadius = value; Invalidate(); }
-        }
+        protected bool hovered;
+        protected bool pressed;
 
         protected override void OnMouseEnter(EventArgs e)
         {
@@ -93,6 +70,37 @@ namespace Lumetra_workspace
             base.OnEnabledChanged(e);
             if (!Enabled) hovered = pressed = false;
             Invalidate();
+        }
+    }
+
+    /// <summary>
+    /// A flat Button painted as a rounded rectangle: BackColor fill (the hover or pressed colour
+    /// of FlatAppearance while the pointer is over it), FlatAppearance.BorderColor outline and
+    /// centred text. Disabled buttons are drawn dimmed.
+    /// </summary>
+    internal sealed class LumetraFlatButton : LumetraPressableButton
+    {
+        private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
+
+        private int cornerRadius;
+
+        internal LumetraFlatButton()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint |
+                ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+            // FlatAppearance colours apply only to flat buttons, so every creator gets Flat.
+            FlatStyle = FlatStyle.Flat;
+            UseVisualStyleBackColor = false;
+            Cursor = Cursors.Hand;
+        }
+
+        /// <summary>
+        /// Corner radius in logical pixels, scaled with the control's DPI when painted.
+        /// </summary>
+        internal int CornerRadius
+        {
+            get { return cornerRadius; }
+            set { cornerRadius = value; Invalidate(); }
         }
 
         protected override void OnPaint(PaintEventArgs pevent)

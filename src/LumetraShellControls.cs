@@ -108,14 +108,12 @@ namespace Lumetra_workspace
     /// Toolbar command: a vector icon selected by Glyph above its text. Selected gives the
     /// checked-command look (light accent fill and border, white text).
     /// </summary>
-    internal sealed class LumetraIconButton : Button
+    internal sealed class LumetraIconButton : LumetraPressableButton
     {
         private new int DeviceDpi => LumetraDpiMetrics.GetDeviceDpi(this);
 
         private string glyph;
         private bool selected;
-        private bool hovered;
-        private bool pressed;
 
         internal LumetraIconButton()
         {
@@ -149,43 +147,6 @@ namespace Lumetra_workspace
         /// The unscaled width, from which DPI rescaling always starts.
         /// </summary>
         internal int LogicalWidth { get; set; }
-
-        protected override void OnMouseEnter(EventArgs e)
-        {
-            base.OnMouseEnter(e);
-            hovered = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseLeave(EventArgs e)
-        {
-            base.OnMouseLeave(e);
-            hovered = false;
-            pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnMouseDown(MouseEventArgs mevent)
-        {
-            base.OnMouseDown(mevent);
-            if (mevent.Button != MouseButtons.Left) return;
-            pressed = true;
-            Invalidate();
-        }
-
-        protected override void OnMouseUp(MouseEventArgs mevent)
-        {
-            base.OnMouseUp(mevent);
-            pressed = false;
-            Invalidate();
-        }
-
-        protected override void OnEnabledChanged(EventArgs e)
-        {
-            base.OnEnabledChanged(e);
-            if (!Enabled) hovered = pressed = false;
-            Invalidate();
-        }
 
         protected override void OnPaint(PaintEventArgs pevent)
         {
