@@ -49,6 +49,8 @@ namespace Lumetra_workspace.Tests
         internal static void Run(Action body)
         {
             Exception failure = null;
+            // Mono's file dialogs open on the Desktop folder and refuse every answer when it is missing.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify));
             var thread = new Thread(() =>
             {
                 WindowsFormsSynchronizationContext.AutoInstall = false;
