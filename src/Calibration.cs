@@ -299,9 +299,9 @@ namespace Lumetra_workspace
         private static string DetectWaveUnit(string text)
         {
             text = text.ToLowerInvariant();
-            // Micrometre checks come first because "um" would otherwise be missed. Any label
-            // containing "um" counts as micrometres.
-            if (text.Contains("µm") || text.Contains("μm") || text.Contains("um") || text.Contains("micrometer")) return "um";
+            // Micrometre checks come first because "um" would otherwise be missed. "um" counts
+            // only as a word of its own, so labels such as "spectrum" or "number" stay nm.
+            if (text.Contains("µm") || text.Contains("μm") || Regex.IsMatch(text, "(?<![a-z])um(?![a-z])") || text.Contains("micrometer")) return "um";
             return text.Contains("nm") || text.Contains("nanometer") ? "nm" : null;
         }
         private static bool? DetectReflectanceUnit(string text)

@@ -28,6 +28,9 @@ namespace Lumetra_workspace
         private Rectangle? calibrationRoi;
         private bool calibrationRoiSelectionMode;
         private bool collectingPath;
+        // Mouse-up reports a single click on Windows, so the press's click count decides a
+        // double click.
+        private int pressClicks;
         private Point dragStart;
         private Point dragCurrent;
         private Point rightButtonStart;
@@ -404,6 +407,7 @@ namespace Lumetra_workspace
                     // A curve records its press point immediately, while a polygon adds its vertex
                     // on release. Consecutive duplicate pixels are skipped.
                     if (ActiveRoiTool == RoiToolKind.Curve && (gestureVertices.Count == 0 || gestureVertices[gestureVertices.Count - 1] != p.Value)) gestureVertices.Add(p.Value);
+                    pressClicks = e.Clicks;
                     draggingRoi = true; dragStart = dragCurrent = e.Location; Capture = true; Invalidate();
                 }
                 else if (AllowRoiInteraction && (ActiveRoiTool == RoiToolKind.Rectangle || ActiveRoiTool == RoiToolKind.Point || ActiveRoiTool == RoiToolKind.Circle || ActiveRoiTool == RoiToolKind.Line))
@@ -519,7 +523,7 @@ namespace Lumetra_workspace
                         gestureVertices.Add(end.Value);
                     // A curve ends on the first release; a polygon ends on a double click, or on a
                     // right click (handled above).
-                    if (ActiveRoiTool == RoiToolKind.Curve || e.Clicks >= 2)
+                    if (ActiveRoiTool == RoiToolKind.Curve || pressClicks >= 2)
                     {
                         CompletePathGesture();
                         return;

@@ -798,9 +798,11 @@ namespace Lumetra_workspace
         {
             if (refreshing || e.ColumnIndex != 1 || e.RowIndex < 0 || e.RowIndex >= classes.Count) return;
             TrainingClass item = classes[e.RowIndex];
-            item.Name = Convert.ToString(classGrid.Rows[e.RowIndex].Cells[1].Value).Trim();
-            // A hand-edited name is no longer renumbered when classes are added or removed.
-            item.AutoNumberedName = false;
+            string name = Convert.ToString(classGrid.Rows[e.RowIndex].Cells[1].Value).Trim();
+            // A hand-edited name is no longer renumbered when classes are added or removed; leaving
+            // the editor without a change keeps the automatic name.
+            if (name != item.Name) item.AutoNumberedName = false;
+            item.Name = name;
             PublishTrainingTarget();
             if (TrainingChanged != null) TrainingChanged();
         }
@@ -885,8 +887,10 @@ namespace Lumetra_workspace
                 }
             }
             // An ROI row is highlighted only when its id was passed in. Otherwise none is marked.
+            // Setting the current cell also moves CurrentRow, which is what SelectedRoi reads.
             if (selected >= 0)
             {
+                roiGrid.CurrentCell = roiGrid.Rows[selected].Cells[0];
                 roiGrid.Rows[selected].Selected = true;
             }
             refreshing = false;
@@ -897,10 +901,10 @@ namespace Lumetra_workspace
         {
             TrainingClass item = SelectedClass();
             TrainingRoi roi = SelectedRoi(item);
-            removeClassButton.Enabled = interactionEnabled;
-            removeRoiButton.Enabled = interactionEnabled;
-            clearRoisButton.Enabled = interactionEnabled;
-            runButton.Enabled = interactionEnabled;
+            removeClassButton.Enabled = interactionEnabled && item != null;
+            removeRoiButton.Enabled = interactionEnabled && roi != null;
+            clearRoisButton.Enabled = interactionEnabled && item != null && item.Rois.Count > 0;
+            runButton.Enabled = interactionEnabled && HasTrainingData;
             inputDocumentButton.Enabled = interactionEnabled;
             angleInput.Enabled = interactionEnabled;
         }

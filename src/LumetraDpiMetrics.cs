@@ -111,9 +111,11 @@ namespace Lumetra_workspace
             RegisterTree(root, captureDpi);
 
             // Apply is queued instead of run directly, so it runs after the handle and layout
-            // settle; HandleCreated can fire again after handle recreation.
+            // settle; HandleCreated can fire again after handle recreation. A top-level form
+            // raises DpiChanged instead of DpiChangedAfterParent.
             root.HandleCreated += (s, e) => QueueApply(root);
             AddDpiChangedAfterParent(root, (s, e) => QueueApply(root));
+            if (root is Form form) AddDpiChanged(form, () => QueueApply(root));
         }
 
         private static void RegisterTree(Control control, int captureDpi)
@@ -436,6 +438,10 @@ namespace Lumetra_workspace
                 for (int i = 0; i < grid.Columns.Count; i++)
                 {
                     DataGridViewColumn column = grid.Columns[i];
+                    // A column added after registration takes its first-seen width as its logical
+                    // baseline, so later changes scale from it instead of compounding.
+                    if (useBaseline && i >= state.GridColumnWidths.Count)
+                        state.GridColumnWidths.Add(column.AutoSizeMode == DataGridViewAutoSizeColumnMode.None ? column.Width : -1);
                     int originalWidth = i < state.GridColumnWidths.Count ? state.GridColumnWidths[i] : -1;
                     int originalMinimumWidth = i < state.GridColumnMinimumWidths.Count ? state.GridColumnMinimumWidths[i] : -1;
                     // Minimum width is set before width, because the width is clamped up to it.

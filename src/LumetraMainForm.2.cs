@@ -270,6 +270,8 @@ namespace Lumetra_workspace
             if (analysisIndex != null) return;
             if (sourceDocument == null || sourceDocument.Header == null) return;
             var series = await lumetraSpectrumWorkflow.ExecuteAsync(new LumetraSpectrumRequest { Document = sourceDocument, DocumentKind = e.DocumentKind, DocumentVersion = state.Version, Roi = roi }, CancellationToken.None);
+            // A document replaced while the spectrum was computed does not get it.
+            if (!IsCurrentLumetraVersion(e.DocumentKind, e.DocumentVersion)) return;
             var combined = new List<SpectrumSeriesData>();
             // Earlier series are copied into new lists, so the published snapshot does not alias
             // the one it replaces.

@@ -676,7 +676,8 @@ namespace Lumetra_workspace
             {
                 LumetraLog.WriteException("sam_classification.failed", ex);
                 failed = true;
-                result?.Image?.Dispose();
+                // An image already stored in the session stays with it.
+                if (!ReferenceEquals(documentSession.ClassificationImage, result?.Image)) result?.Image?.Dispose();
                 MessageBox.Show(ex.Message, "SAM 분류 오류", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             finally

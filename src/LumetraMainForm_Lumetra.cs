@@ -177,6 +177,9 @@ namespace Lumetra_workspace
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Items.Add("원본 해상도 렌더링 이미지 저장", null, (s, e) => SaveLumetraRenderedImage(kind));
             menu.Items.Add("현재 이미지 창 캡처 저장", null, (s, e) => SaveLumetraViewportCapture());
+            // The menu is released after it closes; the release is posted, so it never runs inside
+            // the menu's own close.
+            menu.Closed += (s, e) => BeginInvoke(new MethodInvoker(menu.Dispose));
             menu.Show(Cursor.Position);
         }
 

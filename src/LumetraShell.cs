@@ -471,6 +471,7 @@ namespace Lumetra_workspace
                 statusHost.RowStyles[0].Height = gz(30);
                 statusHost.RowStyles[1].Height = gz(18);
                 statusHost.ColumnStyles[0].Width = gz(30);
+                statusHost.ColumnStyles[1].Width = gz(480);
                 statusHost.ColumnStyles[3].Width = gz(480);
                 statusHost.ColumnStyles[4].Width = gz(110);
                 progress.MinimumSize = new Size(gz(120), gz(12));

@@ -88,6 +88,8 @@ namespace Lumetra_workspace
                 bool canNavigate = previousTabBounds.Contains(e.Location) ? firstVisibleIndex > 0 : lastVisibleIndex < target.TabPages.Count - 1;
                 Cursor = canNavigate ? Cursors.Hand : Cursors.Default;
                 tabToolTip.SetToolTip(this, previousTabBounds.Contains(e.Location) ? "이전 탭" : "다음 탭");
+                // Forgetting the hovered tab lets a move back onto it restore its tooltip and cursor.
+                hoveredIndex = -1;
                 return;
             }
             int next = HitTest(e.Location);
@@ -122,9 +124,10 @@ namespace Lumetra_workspace
         protected override void OnMouseUp(MouseEventArgs e)
         {
             base.OnMouseUp(e);
-            // Scrolling moves one tab at a time; the bounds are clamped again in OnPaint.
+            // Scrolling moves one tab at a time, and the next arrow only while a later tab is hidden;
+            // the bounds are clamped again in OnPaint.
             if (e.Button == MouseButtons.Left && previousTabBounds.Contains(e.Location)) { firstVisibleIndex = Math.Max(0, firstVisibleIndex - 1); pressedIndex = -1; Invalidate(); return; }
-            if (e.Button == MouseButtons.Left && nextTabBounds.Contains(e.Location)) { firstVisibleIndex = Math.Min(target.TabPages.Count - 1, firstVisibleIndex + 1); pressedIndex = -1; Invalidate(); return; }
+            if (e.Button == MouseButtons.Left && nextTabBounds.Contains(e.Location)) { if (lastVisibleIndex < target.TabPages.Count - 1) firstVisibleIndex = Math.Min(target.TabPages.Count - 1, firstVisibleIndex + 1); pressedIndex = -1; Invalidate(); return; }
             int index = HitTest(e.Location);
             // Pressing on one tab and releasing on another does nothing.
             bool clicked = e.Button == MouseButtons.Left && index >= 0 && index == pressedIndex;

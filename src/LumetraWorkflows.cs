@@ -340,11 +340,12 @@ namespace Lumetra_workspace
                     if (destinationLock != null) destination.UnlockBits(destinationLock);
                     // The destination is disposed only when the loop did not finish, for example
                     // on cancellation. On success ownership passes to the caller. The copy is
-                    // always disposed here because it never leaves this method.
+                    // always disposed here because it never leaves this method; the token is
+                    // checked in the loop, not passed to Task.Run, so this block always runs.
                     if (!complete) destination.Dispose();
                     copy.Dispose();
                 }
-            }, cancellationToken);
+            });
         }
 
         private static void ValidateBand(int band, int bandCount)
@@ -561,11 +562,14 @@ namespace Lumetra_workspace
             int stride = Math.Max(1, values.Length / 200000);
             for (int i = 0; i < values.Length; i += stride)
                 if (!float.IsNaN(values[i]) && !float.IsInfinity(values[i])) finite.Add(values[i]);
+            // Sampling with a stride larger than 1 can skip every finite value; all values are
+            // read then.
+            if (finite.Count == 0)
+                foreach (float value in values) if (!float.IsNaN(value) && !float.IsInfinity(value)) finite.Add(value);
             finite.Sort();
             // The 2nd and 98th percentiles of the sampled finite values set the stretch, so
             // outliers saturate instead of compressing the range. This assumes at least one finite
-            // value. Execute guarantees that by rejecting results with no valid pixel. Sampling
-            // with a stride larger than 1 can still skip every finite value.
+            // value. Execute guarantees that by rejecting results with no valid pixel.
             float low = finite[(finite.Count - 1) * 2 / 100];
             float high = finite[(finite.Count - 1) * 98 / 100];
             // A flat image would make high - low zero and divide by it below. Widening the range

@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Lumetra_workspace.Tests
@@ -39,6 +41,28 @@ namespace Lumetra_workspace.Tests
                     Assert.Equal(DocumentKind.Original, harness.Get<DocumentKind>("lumetraActiveDocument"));
                     Assert.False(harness.State(DocumentKind.Reflectance).IsAvailable);
                     Assert.Empty(harness.Dialogs);
+                }
+            });
+        }
+
+        [Fact]
+        public void RoiSpectrumIsShownUnlessANewDocumentVersionArrivesFirst()
+        {
+            MainFormHarness.Run(() =>
+            {
+                using (var harness = new MainFormHarness(licensed: true))
+                {
+                    harness.Open(harness.WriteCube());
+                    harness.DrawRoi(new Rectangle(0, 0, 4, 3));
+                    Assert.Equal(MainFormHarness.Value(0, 7), harness.State(DocumentKind.Original).Spectrum.Series[0].Values[7], 5);
+
+                    // The document is published anew while the next ROI's spectrum is computed.
+                    var gesture = new RoiGestureEventArgs(DocumentKind.Original, harness.State(DocumentKind.Original).Version, RoiToolKind.Rectangle, new Rectangle(4, 0, 4, 3), null);
+                    var pending = (Task)typeof(LumetraMainForm).GetMethod("HandleLumetraRoiGestureAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(harness.Form, new object[] { gesture });
+                    harness.Call("PublishLumetraDocuments", true);
+                    MainFormHarness.Pump(() => pending.IsCompleted);
+
+                    Assert.Null(harness.State(DocumentKind.Original).Spectrum);
                 }
             });
         }

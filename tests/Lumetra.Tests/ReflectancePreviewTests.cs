@@ -6,13 +6,16 @@ namespace Lumetra_workspace.Tests
 {
     public class ReflectancePreviewTests
     {
-        [Fact]
-        public void CsvTableOpensInThePreviewAndApplyHandsOnTheSpectrumInZeroToOne()
+        [Theory]
+        [InlineData("wavelength (nm)")]
+        // "um" inside a word is no micrometre unit.
+        [InlineData("spectrum wavelength (nm)")]
+        public void CsvTableOpensInThePreviewAndApplyHandsOnTheSpectrumInZeroToOne(string waveLabel)
         {
             using (var cube = new TestCube())
             {
                 string path = Path.Combine(cube.Directory, "white.csv");
-                File.WriteAllText(path, "wavelength (nm),reflectance (%)\n400,10\n500,35\n600,62\n700,74\n");
+                File.WriteAllText(path, waveLabel + ",reflectance (%)\n400,10\n500,35\n600,62\n700,74\n");
                 var header = new EnviHeader { Bands = 3, WavelengthUnit = "nm", Wavelength = { 380, 450, 650 } };
                 using (var dialog = new ReflectancePreviewDialog(ReflectanceFile.Read(path), header))
                 {

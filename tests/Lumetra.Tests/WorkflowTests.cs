@@ -78,6 +78,12 @@ namespace Lumetra_workspace.Tests
             Assert.Equal(0.4 / 0.6, result.Values[0], 5);
             Assert.True(float.IsNaN(result.Values[1]));
             Assert.Equal(1, result.ValidPixels);
+
+            // On a large image the preview samples every second value; the only valid one lies between.
+            var values = new float[400000];
+            for (int i = 0; i < values.Length; i++) values[i] = i == 1 ? 0.5f : float.NaN;
+            using (Bitmap preview = LumetraSpectralIndexWorkflow.Render(values, 800, 500, null, CancellationToken.None))
+                Assert.Equal(128, preview.GetPixel(1, 0).R);
         }
 
         [Fact]
