@@ -11,29 +11,32 @@ namespace Lumetra_workspace.Tests
         [Fact]
         public void DeletingTheSelectedRoiRemovesTheOneJustAddedToTheClass()
         {
-            using (var form = new Form())
-            using (var panel = new LumetraClassificationPanel())
+            MainFormHarness.Run(() =>
             {
-                form.Controls.Add(panel);
-                form.Show();
-                panel.SetInteractionState(LumetraInteractionState.Idle);
-                panel.SetContextActive(true);
-                Guid classId = Guid.Empty;
-                panel.TrainingTargetChanged += (canReceive, kind, version, id, name, color) => classId = id;
-                var removed = new List<Guid>();
-                panel.TrainingRoiRemoved += (owner, roi) => removed.Add(roi);
-                Button removeRoi = Find(panel, "선택 ROI 삭제");
-                Find(panel, "클래스 추가").PerformClick();
+                using (var form = new Form())
+                using (var panel = new LumetraClassificationPanel())
+                {
+                    form.Controls.Add(panel);
+                    form.Show();
+                    panel.SetInteractionState(LumetraInteractionState.Idle);
+                    panel.SetContextActive(true);
+                    Guid classId = Guid.Empty;
+                    panel.TrainingTargetChanged += (canReceive, kind, version, id, name, color) => classId = id;
+                    var removed = new List<Guid>();
+                    panel.TrainingRoiRemoved += (owner, roi) => removed.Add(roi);
+                    Button removeRoi = Find(panel, "선택 ROI 삭제");
+                    Find(panel, "클래스 추가").PerformClick();
 
-                var spectrum = new SpectrumSeriesData("ROI", Color.Red, new[] { 500.0, 600.0 }, new[] { 0.1, 0.2 });
-                var shape = new RoiDisplayData(1, RoiToolKind.Rectangle, new Rectangle(0, 0, 2, 2), Color.Red, "");
-                Guid first = Guid.NewGuid(), second = Guid.NewGuid();
-                panel.AddTrainingRoi(classId, first, spectrum, 4, shape);
-                panel.AddTrainingRoi(classId, second, spectrum, 4, shape);
-                removeRoi.PerformClick();
+                    var spectrum = new SpectrumSeriesData("ROI", Color.Red, new[] { 500.0, 600.0 }, new[] { 0.1, 0.2 });
+                    var shape = new RoiDisplayData(1, RoiToolKind.Rectangle, new Rectangle(0, 0, 2, 2), Color.Red, "");
+                    Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+                    panel.AddTrainingRoi(classId, first, spectrum, 4, shape);
+                    panel.AddTrainingRoi(classId, second, spectrum, 4, shape);
+                    removeRoi.PerformClick();
 
-                Assert.Equal(new[] { second }, removed);
-            }
+                    Assert.Equal(new[] { second }, removed);
+                }
+            });
         }
 
         private static Button Find(Control root, string text)
