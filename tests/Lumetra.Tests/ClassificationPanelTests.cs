@@ -24,8 +24,8 @@ namespace Lumetra_workspace.Tests
                     panel.TrainingTargetChanged += (canReceive, kind, version, id, name, color) => classId = id;
                     var removed = new List<Guid>();
                     panel.TrainingRoiRemoved += (owner, roi) => removed.Add(roi);
-                    Button removeRoi = Find(panel, "선택 ROI 삭제");
-                    Find(panel, "클래스 추가").PerformClick();
+                    Button removeRoi = SidePanelTests.Find<Button>(panel, "선택 ROI 삭제");
+                    SidePanelTests.Find<Button>(panel, "클래스 추가").PerformClick();
 
                     var spectrum = new SpectrumSeriesData("ROI", Color.Red, new[] { 500.0, 600.0 }, new[] { 0.1, 0.2 });
                     var shape = new RoiDisplayData(1, RoiToolKind.Rectangle, new Rectangle(0, 0, 2, 2), Color.Red, "");
@@ -37,17 +37,6 @@ namespace Lumetra_workspace.Tests
                     Assert.Equal(new[] { second }, removed);
                 }
             });
-        }
-
-        private static Button Find(Control root, string text)
-        {
-            foreach (Control child in root.Controls)
-            {
-                if (child is Button button && button.Text == text) return button;
-                Button found = Find(child, text);
-                if (found != null) return found;
-            }
-            return null;
         }
     }
 }

@@ -34,7 +34,7 @@ namespace Lumetra_workspace.Tests
             }
         }
 
-        private static T Find<T>(Control root, string text) where T : Control
+        internal static T Find<T>(Control root, string text) where T : Control
         {
             foreach (Control child in root.Controls)
             {
