@@ -220,13 +220,13 @@ namespace Lumetra_workspace
                         // A combo with no earlier selection defaults to a different band for each
                         // slot: A gets band 0, B gets band 1, and so on. The value is clamped to
                         // the last band, so with 2 bands, C and D both land on band 1.
-                        int that = Math.Min(c, bandOperationBandCount - 1);
+                        int defaultBand = Math.Min(c, bandOperationBandCount - 1);
                         // An earlier choice is kept but clamped to the new range. For example, a
                         // combo that had index 7 selected points at index 2 after a 3-band image
                         // loads.
                         combo.SelectedIndex = oldIndex >= 0
                             ? Math.Min(oldIndex, bandOperationBandCount - 1)
-                            : that;
+                            : defaultBand;
                     }
                 }
                 finally
