@@ -187,7 +187,7 @@ namespace Lumetra_workspace
             };
             algorithm.Items.Add("SAM");
             algorithm.SelectedIndex = 0;
-            Label utilityMode = new Label
+            Label algorithmLabel = new Label
             {
                 AutoSize = false,
                 Dock = DockStyle.Fill,
@@ -199,9 +199,9 @@ namespace Lumetra_workspace
                 UseMnemonic = false,
                 Margin = Padding.Empty
             };
-            toolTip.SetToolTip(utilityMode, utilityMode.Text);
+            toolTip.SetToolTip(algorithmLabel, algorithmLabel.Text);
             toolTip.SetToolTip(algorithm, "SAM 분류 알고리즘");
-            utilities.Controls.Add(utilityMode, 0, 0);
+            utilities.Controls.Add(algorithmLabel, 0, 0);
             utilities.Controls.Add(algorithm, 1, 0);
             stack.Controls.Add(utilities, 0, 0);
 
@@ -405,7 +405,7 @@ namespace Lumetra_workspace
         {
             LumetraClassificationTrainingFile file = new LumetraClassificationTrainingFile
             {
-                SchemaVersion = 1,
+                SchemaVersion = LumetraClassificationTrainingFile.CurrentSchemaVersion,
                 Samples = samples,
                 Lines = lines,
                 Classes = new List<LumetraClassificationTrainingClassFile>()
