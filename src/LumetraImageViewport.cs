@@ -578,12 +578,12 @@ namespace Lumetra_workspace
             // repaint or ViewStateChanged event is raised.
             if (Math.Abs(next - zoomFactor) < 0.00001f) return;
 
-            PointF ptr;
-            if (TryClientToImagePoint(e.Location, out ptr))
+            PointF imagePoint;
+            if (TryClientToImagePoint(e.Location, out imagePoint))
             {
                 // Keeps the image point under the cursor fixed: its client position is computed at
                 // the new scale with no pan, and the pan becomes the difference to the cursor.
-                PointF newPos = ImageToClient(ptr, Math.Max(0.0001f, FitScale() * next), PointF.Empty);
+                PointF newPos = ImageToClient(imagePoint, Math.Max(0.0001f, FitScale() * next), PointF.Empty);
                 panOffset = new PointF(e.X - newPos.X, e.Y - newPos.Y);
             }
             zoomFactor = next; Invalidate();
@@ -661,7 +661,7 @@ namespace Lumetra_workspace
                 // Inverting turns the image-to-client transform into client-to-image; scale is at
                 // least 0.0001, so the matrix is never singular.
                 matrix.Invert();
-                PointF[] points = new PointF[] { (PointF)clientPoint };
+                PointF[] points = new PointF[] { clientPoint };
                 matrix.TransformPoints(points);
                 imagePoint = points[0];
                 return true;
