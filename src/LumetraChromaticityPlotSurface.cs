@@ -48,13 +48,13 @@ namespace Lumetra_workspace
             // Below this size the axis labels, margins and legend would overlap, so nothing beyond
             // the base background is painted.
             if (Width < Metric(140) || Height < Metric(120)) return;
-            float dpi = DeviceDpi / 96f;
+            float dpi = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             int legendWidth = LumetraLegendRenderer.GetReservedWidth(Width, dpi);
             // The plot keeps a minimum of 80 by 70 logical pixels even when the legend takes most
             // of the width, so it may run under the legend rather than collapse.
             Rectangle plot = new Rectangle(Metric(48), Metric(22), Math.Max(Metric(80), Width - Metric(72) - legendWidth), Math.Max(Metric(70), Height - Metric(58)));
-            using (Pen grid = new Pen(Color.FromArgb(75, LumetraTheme.Border), DeviceDpi / 96f))
-            using (Pen border = new Pen(LumetraTheme.AccentLight, DeviceDpi / 96f))
+            using (Pen grid = new Pen(Color.FromArgb(75, LumetraTheme.Border), DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi))
+            using (Pen border = new Pen(LumetraTheme.AccentLight, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi))
             using (SolidBrush muted = new SolidBrush(LumetraTheme.MutedText))
             using (Font tick = LumetraTypography.CreateChartTick())
             using (StringFormat center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
@@ -102,7 +102,7 @@ namespace Lumetra_workspace
                 e.Graphics.SetClip(path);
                 e.Graphics.DrawImage(colorPlane, plot);
                 e.Graphics.Restore(state);
-                using (Pen border = new Pen(Color.FromArgb(205, LumetraTheme.Text), 1.2f * DeviceDpi / 96f)) e.Graphics.DrawPath(border, path);
+                using (Pen border = new Pen(Color.FromArgb(205, LumetraTheme.Text), 1.2f * DeviceDpi / LumetraDpiMetrics.LogicalDpi)) e.Graphics.DrawPath(border, path);
             }
             for (int i = 0; i < results.Count; i++)
             {
@@ -112,7 +112,7 @@ namespace Lumetra_workspace
                 if (double.IsNaN(result.ChromaticityX) || double.IsNaN(result.ChromaticityY)) continue;
                 PointF point = MapChromaticity(plot, result.ChromaticityX, result.ChromaticityY);
                 using (SolidBrush brush = new SolidBrush(result.RoiColor))
-                using (Pen outline = new Pen(Color.White, 1.2f * DeviceDpi / 96f))
+                using (Pen outline = new Pen(Color.White, 1.2f * DeviceDpi / LumetraDpiMetrics.LogicalDpi))
                 {
                     float marker = LumetraDpiMetrics.Scale(this, 5);
                     float outlineSize = LumetraDpiMetrics.Scale(this, 1);
@@ -186,7 +186,7 @@ namespace Lumetra_workspace
 
         private void DrawChromaticityLegend(Graphics graphics, Rectangle bounds)
         {
-            LumetraLegendRenderer.Draw(graphics, bounds, Font, LumetraLegendRenderer.CreateColorItems(results), null, DeviceDpi / 96f);
+            LumetraLegendRenderer.Draw(graphics, bounds, Font, LumetraLegendRenderer.CreateColorItems(results), null, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi);
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace Lumetra_workspace
             // later drawing on the same Graphics, including the capture bitmap.
             GraphicsState state = e.Graphics.Save();
             ApplyImageTransform(e.Graphics);
-            float dpiScale = DeviceDpi / 96f;
+            float dpiScale = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             e.Graphics.DrawImage(image, 0, 0, image.Width, image.Height);
 
             if (gridOverlayEnabled) DrawGrid(e.Graphics, image.Width, image.Height);
@@ -319,7 +319,7 @@ namespace Lumetra_workspace
                 graphics.FillRectangle(fill, bounds);
             }
 
-            float dpiScale = DeviceDpi / 96f;
+            float dpiScale = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             using (Pen highlight = new Pen(Color.FromArgb(235, 20, 24, 28),
                 Math.Max(3f, 5f * dpiScale / CurrentScale())))
             {
@@ -357,7 +357,7 @@ namespace Lumetra_workspace
 
         private void DrawGrid(Graphics graphics, int width, int height)
         {
-            using (Pen pen = new Pen(Color.FromArgb(100, LumetraTheme.AccentLight), Math.Max(1f, DeviceDpi / 96f / CurrentScale())))
+            using (Pen pen = new Pen(Color.FromArgb(100, LumetraTheme.AccentLight), Math.Max(1f, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi / CurrentScale())))
             {
                 for (int i = 1; i < 10; i++)
                 {

@@ -515,7 +515,7 @@ namespace Lumetra_workspace
             base.OnPaint(e);
             // Scales margins and pen widths by the screen DPI relative to 96; at 144 DPI the
             // factor is 1.5, so the left margin becomes 36 px.
-            DrawHistogram(e.Graphics, ClientRectangle, false, DeviceDpi / 96F);
+            DrawHistogram(e.Graphics, ClientRectangle, false, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi);
         }
 
         internal void DrawToBitmap(Bitmap bitmap)
