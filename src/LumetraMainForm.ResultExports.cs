@@ -15,7 +15,7 @@ using System.Windows.Forms.DataVisualization.Charting;
 namespace Lumetra_workspace
 {
     /// <summary>
-    /// Owns the complete v2 shell and routes all user interaction through the common operation layer.
+    /// Owns the complete shell and routes all user interaction through the common operation layer.
     /// </summary>
     public partial class LumetraMainForm : Form
     {
