@@ -372,9 +372,9 @@ namespace Lumetra_workspace
             LumetraSpectralIndexResult result = null;
             try
             {
-                string resultDescription = GetLumetraSpectralIndexSourceDescription(source);
-                string statusPrefix = e.Request.DisplayName + " · " + resultDescription;
-                lumetraShell.SetBandOperationStatus(e.Request.ResultName, "계산 중 · " + statusPrefix);
+                string sourceDescription = GetLumetraSpectralIndexSourceDescription(source);
+                string resultDescription = e.Request.DisplayName + " · " + sourceDescription;
+                lumetraShell.SetBandOperationStatus(e.Request.ResultName, "계산 중 · " + resultDescription);
                 result = await lumetraBandOperationWorkflow.ExecuteAsync(
                     source,
                     e.Request,
@@ -390,13 +390,13 @@ namespace Lumetra_workspace
                     source,
                     result,
                     source.Header.WavelengthUnit);
-                documentSession.AnalysisIndexSourceDescription = statusPrefix;
+                documentSession.AnalysisIndexSourceDescription = resultDescription;
                 lumetraShell.SetSpectralIndexStatisticsContext(
                     result.IndexName,
-                    statusPrefix);
+                    resultDescription);
                 lumetraShell.SetBandOperationStatus(
                     e.Request.ResultName,
-                    "계산 완료 · " + statusPrefix + Environment.NewLine + result.Bands);
+                    "계산 완료 · " + resultDescription + Environment.NewLine + result.Bands);
                 await RefreshLumetraSpectralIndexStatisticsAsync(
                     GetLumetraState(DocumentKind.Analysis).Version,
                     SpectralIndexStatisticsSettings.Default);
@@ -503,8 +503,7 @@ namespace Lumetra_workspace
             LumetraSpectralIndexResult result = null;
             try
             {
-                string indexDescription = GetLumetraSpectralIndexSourceDescription(source);
-                string resultDescription = indexDescription;
+                string resultDescription = GetLumetraSpectralIndexSourceDescription(source);
                 if (wavelengthUnitUserSelected)
                     resultDescription = resultDescription +
                         " · 파장 단위 사용자 지정 (" + specifiedWavelengthUnit + ")";
