@@ -145,8 +145,7 @@ namespace Lumetra_workspace
         {
             var state = GetLumetraState(kind);
             state.PanMode = !state.PanMode;
-            var enabled = state.PanMode;
-            lumetraShell.SetRoiTool(kind, state.ActiveRoiTool, enabled);
+            lumetraShell.SetRoiTool(kind, state.ActiveRoiTool, state.PanMode);
         }
 
         private void ApplyLumetraRgbPreset(DocumentKind kind, long version, bool headerRgb)
@@ -360,8 +359,7 @@ namespace Lumetra_workspace
             var document = e.DocumentKind == DocumentKind.Reflectance ? documentSession.CalibratedLoader : documentSession.OriginalLoader;
             if (document == null || document.Header == null || classId == Guid.Empty) return;
             var imageRect = e.ImageBounds;
-            var tempRoi = new RoiDisplayData(0, e.Tool, imageRect, classificationTrainingClassColor, string.Empty, null, e.Vertices);
-            var validPixels = RoiGeometry.CountPixels(tempRoi, document.Header.Samples, document.Header.Lines);
+            var validPixels = RoiGeometry.CountPixels(new RoiDisplayData(0, e.Tool, imageRect, classificationTrainingClassColor, string.Empty, null, e.Vertices), document.Header.Samples, document.Header.Lines);
             // The label number counts existing entries for this class, so a first ROI shows 1.
             var descriptor = string.Format("{0} · 학습 ROI {1} ({2:N0}px)", classificationTrainingClassName, classificationTrainingRois.ContainsKey(classId) ? classificationTrainingRois[classId].Count + 1 : 1, validPixels);
             var roiId = Guid.NewGuid();
