@@ -268,8 +268,7 @@ namespace Lumetra_workspace
                         BlueBand = originalState.BlueBand,
                         DisplaySettings = CloneDisplaySettings(this.documentSession.OriginalDisplay)
                     };
-                    IProgress<int> progress = this.CreateProgress("반사율 보정 진행 중");
-                    result = await this.lumetraCalibrationWorkflow.ExecuteAsync(request, progress, cancellationToken);
+                    result = await this.lumetraCalibrationWorkflow.ExecuteAsync(request, this.CreateProgress("반사율 보정 진행 중"), cancellationToken);
                     LumetraLog.WriteFileSaved("reflectance_calibration_data", result.DataPath,
                         "headerFile=" + Path.GetFileName(result.HeaderPath) + "; mode=" + e.Mode);
                     LumetraLog.WriteFileSaved("reflectance_calibration_header", result.HeaderPath,

@@ -50,7 +50,6 @@ namespace Lumetra_workspace
 
             try
             {
-                IProgress<int> progress = this.CreateProgress("이미지 불러오는 중");
                 // The display settings are cloned so the load works on its own copy, not
                 // on the session's OriginalDisplay.
                 result = await this.lumetraDocumentWorkflow.LoadAsync(
@@ -59,7 +58,7 @@ namespace Lumetra_workspace
                         HeaderPath = headerPath,
                         DisplaySettings = LumetraMainForm.CloneDisplaySettings(this.documentSession.OriginalDisplay)
                     },
-                    progress,
+                    this.CreateProgress("이미지 불러오는 중"),
                     operationToken);
                 LumetraLog.WriteInfo("document.open.ready",
                     "header=" + Path.GetFileName(result.HeaderPath)

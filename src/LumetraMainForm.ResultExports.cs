@@ -183,10 +183,9 @@ namespace Lumetra_workspace
                     Rois = new List<RoiDisplayData>(state.Rois),
                     Settings = e.Settings
                 };
-                IProgress<int> progress = CreateProgress("색좌표 계산 중");
                 var result = await lumetraColorimetryWorkflow.ExecuteAsync(
                     request,
-                    progress,
+                    CreateProgress("색좌표 계산 중"),
                     operation.Token);
 
                 // Results and their ROI records are rebuilt in the same order.
