@@ -16,9 +16,9 @@ namespace Lumetra_workspace
         /// With no original header or no calibration mode chosen, no check is made at all, not even
         /// the spectral one.
         /// </summary>
-        private void ValidateCalibrationSelection(EnviLoader candidate, bool isDark, CalibrationReferenceMode? modeOverride)
+        private void ValidateCalibrationSelection(EnviLoader candidate, bool isDark, CalibrationReferenceMode? calibrationMode)
         {
-            if (documentSession.OriginalLoader?.Header == null || !modeOverride.HasValue) return;
+            if (documentSession.OriginalLoader?.Header == null || !calibrationMode.HasValue) return;
 
             CalibrationService.ValidateSpectralCompatibility(
                 documentSession.OriginalLoader, candidate, isDark ? "Dark" : "White");
@@ -26,9 +26,9 @@ namespace Lumetra_workspace
             // A Dark reference is limited in either line-scan mode. A White file is limited only
             // in WhiteFileLineScan, because the ROI line-scan mode is not checked against a White
             // file here.
-            bool lineScan = modeOverride.Value == CalibrationReferenceMode.WhiteFileLineScan ||
-                            modeOverride.Value == CalibrationReferenceMode.WhiteRoiLineScan;
-            bool perPixel = modeOverride.Value == CalibrationReferenceMode.WhiteFilePerPixel;
+            bool lineScan = calibrationMode.Value == CalibrationReferenceMode.WhiteFileLineScan ||
+                            calibrationMode.Value == CalibrationReferenceMode.WhiteRoiLineScan;
+            bool perPixel = calibrationMode.Value == CalibrationReferenceMode.WhiteFilePerPixel;
 
             if (isDark)
             {
@@ -43,7 +43,7 @@ namespace Lumetra_workspace
             }
             else
             {
-                if (modeOverride.Value == CalibrationReferenceMode.WhiteFileLineScan && candidate.Header.Samples != documentSession.OriginalLoader.Header.Samples)
+                if (calibrationMode.Value == CalibrationReferenceMode.WhiteFileLineScan && candidate.Header.Samples != documentSession.OriginalLoader.Header.Samples)
                     throw new InvalidOperationException("라인스캔 White 파일은 원본과 Samples 수가 같아야 합니다. Lines 수는 달라도 됩니다.");
                 if (perPixel && (candidate.Header.Samples != documentSession.OriginalLoader.Header.Samples || candidate.Header.Lines != documentSession.OriginalLoader.Header.Lines))
                     throw new InvalidOperationException("픽셀별 White 파일은 원본과 Samples 및 Lines 수가 동일해야 합니다.");
