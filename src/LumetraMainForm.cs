@@ -237,11 +237,9 @@ namespace Lumetra_workspace
             var ownerVersion = ownerDocument is null ? (long?)null : GetLumetraState(ownerDocument.Value).Version;
             var operation = operationController.Begin(GetLumetraOperationKind(statusText), ownerDocument, ownerVersion);
             operationStartedAtUtc = DateTime.UtcNow;
-            operationLogContext = logContext;
             LumetraLog.SetActiveOperation(operationController.Id);
-            // The context is rebuilt after the raw value is stored, so the logged string always
-            // carries the source file, header shape and ROI count ahead of the caller's extra
-            // text.
+            // The logged context carries the source file, header shape and ROI count ahead of the
+            // caller's extra text.
             operationLogContext = BuildLumetraOperationLogContext(ownerDocument, logContext);
             LumetraLog.WriteOperation("started", operationController.Id, operationController.Kind.ToString(), ownerDocument?.ToString(), ownerVersion, statusText, null, operationLogContext);
             SetLoadingState(true, statusText);
