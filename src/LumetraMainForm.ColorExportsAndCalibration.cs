@@ -7,7 +7,6 @@ using System.Drawing.Drawing2D;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Spreadsheet;
-using Excel = DocumentFormat.OpenXml;
 using System.IO;
 using System.Collections.Concurrent;
 using System.Threading;

@@ -75,7 +75,7 @@ namespace Lumetra_workspace
                     + "; bands=" + result.Loader.Header.Bands
                     + "; dataType=" + result.Loader.Header.DataType
                     + "; interleave=" + result.Loader.Header.Interleave);
-                // A result that is not Raw goes to PublishLoadedLumetraResult instead.
+                // A saved result (any kind but None) goes to PublishLoadedLumetraResult instead.
                 // Setting result to null stops the catch block from disposing it after
                 // ownership has passed on.
                 if (result.ResultKind != LumetraLoadedResultKind.None)
