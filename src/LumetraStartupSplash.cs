@@ -148,7 +148,7 @@ namespace Lumetra_workspace
                         double remaining = 1.0 - (elapsed - 1000) / 300.0;
                         if (remaining > 0.0)
                         {
-                            ((SplashImageForm)(object)window).SetAlpha((byte)(remaining * 255));
+                            ((SplashImageForm)window).SetAlpha((byte)(remaining * 255));
                         }
                         else
                         {

@@ -90,7 +90,7 @@ namespace Lumetra_workspace
                 // Rebuilds the log path shown to the user from today's date, so it must match the
                 // file naming that LumetraLog uses.
                 var logFile = Path.Combine(LumetraLog.LogDirectory, "lumetra-" + DateTime.Now.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture) + ".log");
-                var canContinue = MessageBox.Show(
+                var answer = MessageBox.Show(
                     (logged
                         ? "처리되지 않은 오류가 발생하여 자세한 내용을 로그에 기록했습니다.\n\n로그 위치: " + logFile + "\n\n"
                         : "처리되지 않은 오류가 발생했지만 로그 파일을 저장하지 못했습니다.\n\n")
@@ -100,7 +100,7 @@ namespace Lumetra_workspace
                     MessageBoxIcon.Error,
                     MessageBoxDefaultButton.Button2
                 );
-                if (canContinue != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                     Application.Exit();
             }
             catch
