@@ -230,7 +230,7 @@ namespace Lumetra_workspace
             /// <summary>
             /// Holds 96 until HasApplied is set; the check in Apply needs both fields.
             /// </summary>
-            internal int LastAppliedDpi = 96;
+            internal int LastAppliedDpi = LogicalDpi;
             internal int LastGridHeaderHeight;
             internal int LastGridRowHeight;
             internal bool HasApplied;
@@ -322,7 +322,7 @@ namespace Lumetra_workspace
 
             if (!control.AutoSize)
             {
-                Size sourceSize = Scale(useBaseline ? state.Size : control.Size, ratio);
+                Size scaledSize = Scale(useBaseline ? state.Size : control.Size, ratio);
                 switch (control.Dock)
                 {
                     // Fill controls get their size from the parent, and top, bottom, left and
@@ -331,14 +331,14 @@ namespace Lumetra_workspace
                         break;
                     case DockStyle.Top:
                     case DockStyle.Bottom:
-                        control.Height = sourceSize.Height;
+                        control.Height = scaledSize.Height;
                         break;
                     case DockStyle.Left:
                     case DockStyle.Right:
-                        control.Width = sourceSize.Width;
+                        control.Width = scaledSize.Width;
                         break;
                     default:
-                        control.Size = sourceSize;
+                        control.Size = scaledSize;
                         break;
                 }
             }
@@ -385,8 +385,7 @@ namespace Lumetra_workspace
             if (split != null)
             {
                 SplitMetrics stateMetrics = state.Split;
-                int splitterWidth = Math.Max(1, (int)Math.Round((useBaseline ? stateMetrics.Width : split.SplitterWidth) * ratio));
-                split.SplitterWidth = splitterWidth;
+                split.SplitterWidth = Math.Max(1, (int)Math.Round((useBaseline ? stateMetrics.Width : split.SplitterWidth) * ratio));
                 int available = (split.Orientation == Orientation.Vertical
                     ? split.ClientSize.Width
                     : split.ClientSize.Height) - split.SplitterWidth;
