@@ -55,7 +55,7 @@ namespace Lumetra_workspace
             Controls.Add(closeButton);
             AcceptButton = closeButton;
             CancelButton = closeButton;
-            LumetraDpiMetrics.Enable(this, 96);
+            LumetraDpiMetrics.Enable(this, LumetraDpiMetrics.LogicalDpi);
         }
     }
 }

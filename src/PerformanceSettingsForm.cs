@@ -63,7 +63,7 @@ namespace Lumetra_workspace
             AcceptButton = apply;
             CancelButton = close;
             ShowResolvedOptions();
-            LumetraDpiMetrics.Enable(this, 96);
+            LumetraDpiMetrics.Enable(this, LumetraDpiMetrics.LogicalDpi);
         }
 
         private void ShowResolvedOptions()
