@@ -6,7 +6,3 @@ namespace Lumetra_workspace.Diagnostics
 namespace Lumetra_workspace.Utilities
 {
 }
-
-namespace Lumetra
-{
-}
