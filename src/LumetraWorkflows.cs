@@ -582,7 +582,7 @@ namespace Lumetra_workspace
             {
                 try
                 {
-                    byte* scan0 = (byte*)(void*)lockInfo.Scan0;
+                    byte* scan0 = (byte*)lockInfo.Scan0;
                     for (int y = 0; y < height; y++)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
