@@ -90,11 +90,9 @@ namespace Lumetra_workspace
             // Population variance computed as E[x²] − mean². It is clamped at zero because
             // rounding can make it slightly negative for near-constant data.
             double variance = Math.Max(0.0, sumSquares / retainedValues.Count - mean * mean);
-            double percentile01 = Percentile(retainedValues, 0.01);
             double percentile05 = Percentile(retainedValues, 0.05);
             double median = Percentile(retainedValues, 0.50);
             double percentile95 = Percentile(retainedValues, 0.95);
-            double percentile99 = Percentile(retainedValues, 0.99);
 
             var histogram = CreateHistogram(retainedValues, minimum, maximum, DefaultHistogramBinCount);
             return new LumetraSpectralIndexStatisticsResult(
