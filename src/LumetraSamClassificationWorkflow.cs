@@ -59,9 +59,9 @@ namespace Lumetra_workspace
                     for (int x = 0; x < width; x++)
                     {
                         worker.Source.ReadSpectrum(x, y, worker.Values);
-                        double pixelNorm = 0; for (int b = 0; b < bands; b++) { double v = worker.Values[b]; pixelNorm += v * v; }
+                        double pixelNormSquared = 0; for (int b = 0; b < bands; b++) { double v = worker.Values[b]; pixelNormSquared += v * v; }
                         int label; double angle;
-                        ClassifyPixel(worker.Values, pixelNorm, prepared, thresholdCosine, out label, out angle);
+                        ClassifyPixel(worker.Values, pixelNormSquared, prepared, thresholdCosine, out label, out angle);
                         StorePixel(row + x, label, angle, labels, minimumAngles, worker.Counts);
                     }
                 }
@@ -79,23 +79,23 @@ namespace Lumetra_workspace
                     }
                     for (int x = 0; x < width; x++)
                     {
-                        int label = 0; double bestAngle = double.PositiveInfinity; double pixelNorm = worker.Norms[x];
+                        int label = 0; double bestAngle = double.PositiveInfinity; double pixelNormSquared = worker.Norms[x];
                         // All-zero, infinite or NaN pixels cannot define a direction; they keep
                         // label 0 and an infinite minimum angle.
-                        if (IsValidNorm(pixelNorm))
+                        if (IsValidNorm(pixelNormSquared))
                         {
-                            double pixelLength = Math.Sqrt(pixelNorm), bestCosine = double.NegativeInfinity; int bestClass = 0;
+                            double pixelLength = Math.Sqrt(pixelNormSquared), bestCosine = double.NegativeInfinity; int bestClass = 0;
                             for (int c = 0; c < prepared.Length; c++)
                             {
                                 // This is the cosine of the spectral angle, not the angle itself:
                                 // dot / (|pixel| * |reference|). For pixel (3,4) and reference
                                 // (6,8) it is 48 / (5 * 10) = 1, an angle of 0.
-                                double angle = worker.Dots[c][x] / (pixelLength * prepared[c].Norm);
-                                if (double.IsNaN(angle) || double.IsInfinity(angle)) continue;
+                                double cosine = worker.Dots[c][x] / (pixelLength * prepared[c].Norm);
+                                if (double.IsNaN(cosine) || double.IsInfinity(cosine)) continue;
                                 // Rounding can push the cosine slightly past ±1, where Acos
                                 // returns NaN, so it is clamped first.
-                                angle = Math.Max(-1, Math.Min(1, angle));
-                                if (angle > bestCosine) { bestCosine = angle; bestClass = c + 1; }
+                                cosine = Math.Max(-1, Math.Min(1, cosine));
+                                if (cosine > bestCosine) { bestCosine = cosine; bestClass = c + 1; }
                             }
                             // The largest cosine is the smallest angle; the angle is recorded even
                             // when it exceeds the limit, while the label stays 0 (unclassified) in
@@ -134,10 +134,10 @@ namespace Lumetra_workspace
             for (int c = 0; c < prepared.Length; c++)
             {
                 double dot = 0; double[] spectrum = prepared[c].Spectrum; for (int b = 0; b < values.Length; b++) dot += values[b] * spectrum[b];
-                double angle = dot / (pixelLength * prepared[c].Norm);
-                if (double.IsNaN(angle) || double.IsInfinity(angle)) continue;
-                angle = Math.Max(-1, Math.Min(1, angle));
-                if (angle > bestCosine) { bestCosine = angle; bestClass = c + 1; }
+                double cosine = dot / (pixelLength * prepared[c].Norm);
+                if (double.IsNaN(cosine) || double.IsInfinity(cosine)) continue;
+                cosine = Math.Max(-1, Math.Min(1, cosine));
+                if (cosine > bestCosine) { bestCosine = cosine; bestClass = c + 1; }
             }
             if (bestClass > 0) { bestAngle = Math.Acos(bestCosine); if (bestCosine >= thresholdCosine) label = bestClass; }
         }
