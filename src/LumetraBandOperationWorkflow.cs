@@ -118,17 +118,17 @@ namespace Lumetra_workspace
                     {
                         // The per-pixel array is sized to the operation, so Calculate may index
                         // v[2] and v[3] only for the kinds that require them.
-                        double[] band = new double[request.RequiredBandCount];
+                        double[] bandValues = new double[request.RequiredBandCount];
                         bool ignored = false;
-                        for (int i = 0; i < band.Length; i++)
+                        for (int i = 0; i < bandValues.Length; i++)
                         {
-                            band[i] = session.GetValue(x, y, request.Bands[i]);
+                            bandValues[i] = session.GetValue(x, y, request.Bands[i]);
                             // One non-finite or ignore-valued band marks the whole pixel as NaN;
                             // remaining bands are not read.
-                            if (!Finite(band[i]) || (header.DataIgnoreValue.HasValue && band[i] == header.DataIgnoreValue.Value))
+                            if (!Finite(bandValues[i]) || (header.DataIgnoreValue.HasValue && bandValues[i] == header.DataIgnoreValue.Value))
                                 { ignored = true; break; }
                         }
-                        double value = ignored ? double.NaN : Calculate(request.Kind, band);
+                        double value = ignored ? double.NaN : Calculate(request.Kind, bandValues);
                         // Only finite results count as valid; everything else is stored as NaN so
                         // statistics and rendering can skip it.
                         if (Finite(value)) { values[y * width + x] = (float)value; validPixels++; }
