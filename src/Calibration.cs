@@ -158,7 +158,7 @@ namespace Lumetra_workspace
             using (var hash = SHA256.Create()) file.Sha256 = BitConverter.ToString(hash.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
             bool text = extension == ".csv" || extension == ".txt";
             // Text without comma, tab, semicolon or pipe is space separated; repeated spaces yield empty cells.
-            bool plainTab = text && !data.Any(b => b == (byte)',' || b == (byte)'\t' || b == (byte)';' || b == (byte)'|');
+            bool spaceSeparated = text && !data.Any(b => b == (byte)',' || b == (byte)'\t' || b == (byte)';' || b == (byte)'|');
             using (var memory = new MemoryStream(data, false))
             using (IExcelDataReader reader = text
                 ? ExcelReaderFactory.CreateCsvReader(memory, new ExcelReaderConfiguration
@@ -191,7 +191,7 @@ namespace Lumetra_workspace
                         }
                         // In space-separated text, empty cells caused by repeated spaces are
                         // removed, which shifts later values left.
-                        if (plainTab) row = row.Where(c => !c.Empty).ToList();
+                        if (spaceSeparated) row = row.Where(c => !c.Empty).ToList();
                         table.Rows.Add(row); rowNumber++;
                     }
                     while (table.Rows.Count > 0 && table.Rows[table.Rows.Count - 1].All(c => c.Empty)) table.Rows.RemoveAt(table.Rows.Count - 1);
@@ -231,11 +231,10 @@ namespace Lumetra_workspace
             Func<int, int, ReflectanceCell> get = (index, axis) => orientation == 1 ? table.Cell(index, axis) : table.Cell(axis, index);
             int waveAxis = 0, reflectanceAxis = 1, start = 0;
             string waveLabel = "", reflectanceLabel = "";
-            double a, b;
             // A header row is assumed only when both first cells fail to parse as numbers;
             // otherwise row 0 is data and both labels stay empty, so unit detection then needs
             // explicit choices.
-            if (!TryNumber(get(0, 0), out a) && !TryNumber(get(0, 1), out b))
+            if (!TryNumber(get(0, 0), out _) && !TryNumber(get(0, 1), out _))
             {
                 string first = get(0, 0).Text.ToLowerInvariant(), second = get(0, 1).Text.ToLowerInvariant();
                 // Columns are swapped only when the labels clearly read reflectance then
