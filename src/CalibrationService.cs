@@ -298,12 +298,12 @@ namespace Lumetra_workspace
             string interleave = NormalizeInterleave(header.Interleave);
             // A BSQ unit is one line of a single band; BIL and BIP units are one line of all
             // output bands. The buffer holds BlockLines such units.
-            long largestUnitValueCount = interleave == "BSQ" ? (long)outputSamples : (long)outputSamples * plan.SourceBands.Length;
+            long largestUnitValueCount = interleave == "BSQ" ? outputSamples : (long)outputSamples * plan.SourceBands.Length;
             ProcessingOptionsSnapshot options = ProcessingPerformanceOptions.Resolve(header.Lines, largestUnitValueCount);
             // checked keeps an oversized block from silently wrapping the buffer size.
-            int blockLines = checked((int)(largestUnitValueCount * options.BlockLines));
-            var floatValues = new float[blockLines];
-            var bytes = new byte[checked(blockLines * sizeof(float))];
+            int blockValueCount = checked((int)(largestUnitValueCount * options.BlockLines));
+            var floatValues = new float[blockValueCount];
+            var bytes = new byte[checked(blockValueCount * sizeof(float))];
             var parallelOptions = new ParallelOptions { CancellationToken = cancellationToken, MaxDegreeOfParallelism = options.WorkerCount };
             if (interleave == "BIL")
             {
@@ -437,7 +437,7 @@ namespace Lumetra_workspace
                 // Only the thread that wins the timestamp swap reports; others skip, which avoids
                 // duplicate reports for the same interval.
                 if (Interlocked.CompareExchange(ref lastReportTicks, now, lastTicks) != lastTicks) return;
-                progress.Report(Math.Max(0, Math.Min(100, (int)((double)value * 100.0 / total))));
+                progress.Report(Math.Max(0, Math.Min(100, (int)(value * 100.0 / total))));
             }
         }
 
@@ -556,18 +556,18 @@ namespace Lumetra_workspace
                 Metadata(writer, "sample file", InputName(request.Sample));
                 // Both ROI modes take white from the sample's own region, so no white file is
                 // reported for them.
-                bool usesWholeImageSpectrum = request.Mode == CalibrationReferenceMode.WhiteRoi || request.Mode == CalibrationReferenceMode.WhiteRoiLineScan;
+                bool usesWhiteRoi = request.Mode == CalibrationReferenceMode.WhiteRoi || request.Mode == CalibrationReferenceMode.WhiteRoiLineScan;
                 bool usesLineScanWhite = request.Mode == CalibrationReferenceMode.WhiteFileLineScan || request.Mode == CalibrationReferenceMode.WhiteRoiLineScan;
-                Metadata(writer, "white file", usesWholeImageSpectrum ? "none" : InputName(request.White));
+                Metadata(writer, "white file", usesWhiteRoi ? "none" : InputName(request.White));
                 Metadata(writer, "white calculation",
                     usesLineScanWhite ? "mean along lines per sample and band" :
-                    usesWholeImageSpectrum ? "ROI mean per band" : "corresponding pixel per band");
+                    usesWhiteRoi ? "ROI mean per band" : "corresponding pixel per band");
                 Metadata(writer, "dark file", InputName(request.Dark));
                 Metadata(writer, "dark calculation",
                     request.Dark == null ? "zero (not used)" :
                     usesLineScanWhite ? "mean along lines per sample and band" :
                     request.Mode == CalibrationReferenceMode.WhiteFilePerPixel ? "corresponding pixel per band" : "whole image mean per band");
-                if (usesWholeImageSpectrum && request.InSceneReference.HasValue)
+                if (usesWhiteRoi && request.InSceneReference.HasValue)
                 {
                     var displayRoi = Rectangle.Intersect(request.InSceneReference.Value, new Rectangle(0, 0, source.Samples, source.Lines));
                     Metadata(writer, "white roi xywh zero based",
