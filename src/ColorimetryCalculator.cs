@@ -13,8 +13,8 @@ public static class ColorCoordinateCalculator
     {
         // sRGB decoding curve to linear light, followed by the D65 sRGB matrix. Y for white comes
         // out near 100.
-        static double G(double value) => value <= 0.04045 ? value / 12.92 : Math.Pow((value + 0.055) / 1.055, 2.4);
-        var r = G(color.R / 255.0); var g = G(color.G / 255.0); var b = G(color.B / 255.0);
+        static double Linearize(double value) => value <= 0.04045 ? value / 12.92 : Math.Pow((value + 0.055) / 1.055, 2.4);
+        var r = Linearize(color.R / 255.0); var g = Linearize(color.G / 255.0); var b = Linearize(color.B / 255.0);
         return new[] { (r * 0.4124 + g * 0.3576 + b * 0.1805) * 100, (r * 0.2126 + g * 0.7152 + b * 0.0722) * 100, (r * 0.0193 + g * 0.1192 + b * 0.9505) * 100 };
     }
 }
@@ -50,12 +50,12 @@ public sealed class ColorimetryCalculator
         }
         if (validWavelengths.Count < 2) throw new InvalidOperationException("유효한 파장·반사율 값이 2개 미만입니다. 무효 픽셀은 계산에서 제외했습니다.");
         var observerFile = Path.Combine(dataDirectory, tenDegree ? "CIE_xyz_1964_10deg.csv" : "CIE_xyz_1931_2deg.csv");
-        // C and E are not combined with dataDirectory. E is a sentinel that Read1 creates itself,
+        // C and E are not combined with dataDirectory. E is a sentinel that ReadIlluminant creates itself,
         // and C is found through the resource lookup or the working directory. Unknown names fall
         // back to D65.
         var illumFile = illuminant == "C" ? "CIE_illum_C.csv" : illuminant == "E" ? "__EQUAL_ENERGY__" : Path.Combine(dataDirectory, illuminant == "A" ? "CIE_std_illum_A_1nm.csv" : illuminant == "D50" ? "CIE_std_illum_D50.csv" : "CIE_std_illum_D65.csv");
-        var observer = Read3(observerFile);
-        var illumSamples = Read1(illumFile);
+        var observer = ReadObserver(observerFile);
+        var illumSamples = ReadIlluminant(illumFile);
         var low = Math.Max(Min(validWavelengths), Math.Max(observer[0].W, illumSamples[0].W));
         var high = Math.Min(Max(validWavelengths), Math.Min(observer[observer.Count - 1].W, illumSamples[illumSamples.Count - 1].W));
         if (high <= low) throw new InvalidOperationException("등색함수와 입력 데이터의 공통 가시광 파장이 없습니다. NIR/SWIR 데이터는 색좌표를 계산할 수 없습니다.");
@@ -124,7 +124,7 @@ public sealed class ColorimetryCalculator
 
     internal static PointF[] GetCie1931SpectralLocus()
     {
-        var observer = Read3("CIE_xyz_1931_2deg.csv");
+        var observer = ReadObserver("CIE_xyz_1931_2deg.csv");
         var locus = new List<PointF>();
         foreach (var sample in observer)
         {
@@ -210,7 +210,7 @@ public sealed class ColorimetryCalculator
         return new Sample(0, xw / yw * 100, 100, zw / yw * 100);
     }
 
-    private static List<Sample> Read3(string path)
+    private static List<Sample> ReadObserver(string path)
     {
         var result = new List<Sample>();
         foreach (var line in ReadLines(path))
@@ -224,7 +224,7 @@ public sealed class ColorimetryCalculator
         return result;
     }
 
-    private static List<Sample> Read1(string path)
+    private static List<Sample> ReadIlluminant(string path)
     {
         var result = new List<Sample>();
         if (path == "__EQUAL_ENERGY__")
