@@ -13,7 +13,7 @@ namespace Lumetra_workspace
     {
         /// <summary>
         /// Logical heights, given before DPI scaling. ApplyDpiLayoutMetrics rescales them through
-        /// gz once the handle exists.
+        /// Metric once the handle exists.
         /// </summary>
         private const int TitleLogicalHeight = 48;
         private const int ToolbarLogicalHeight = 60;
@@ -389,7 +389,7 @@ namespace Lumetra_workspace
             root.Controls.Add(statusHost, 0, 3);
 
             ConfigureDefaultCommands();
-            // Metrics are scaled only after the handle exists, because gz needs the control's DPI.
+            // Metrics are scaled only after the handle exists, because Metric needs the control's DPI.
             HandleCreated += (s, e) => ApplyDpiLayoutMetrics();
             LumetraDpiMetrics.AddDpiChangedAfterParent(this, (s, e) => QueueDpiLayoutRefresh());
         }
@@ -424,64 +424,64 @@ namespace Lumetra_workspace
             try
             {
                 // Row index 2 is the percent row and is left as it is.
-                rootLayout.RowStyles[0].Height = gz(TitleLogicalHeight);
-                rootLayout.RowStyles[1].Height = gz(ToolbarLogicalHeight);
-                rootLayout.RowStyles[3].Height = gz(StatusLogicalHeight);
-                toolbar.Height = gz(ToolbarLogicalHeight);
-                toolbar.Padding = new Padding(gz(14), gz(1), gz(14), gz(1));
-                toolbarMoreButton.Size = new Size(gz(34), gz(46));
+                rootLayout.RowStyles[0].Height = Metric(TitleLogicalHeight);
+                rootLayout.RowStyles[1].Height = Metric(ToolbarLogicalHeight);
+                rootLayout.RowStyles[3].Height = Metric(StatusLogicalHeight);
+                toolbar.Height = Metric(ToolbarLogicalHeight);
+                toolbar.Padding = new Padding(Metric(14), Metric(1), Metric(14), Metric(1));
+                toolbarMoreButton.Size = new Size(Metric(34), Metric(46));
                 foreach (LumetraIconButton command in commands.Values)
-                    command.Size = new Size(gz(command.LogicalWidth), gz(ToolbarLogicalHeight));
+                    command.Size = new Size(Metric(command.LogicalWidth), Metric(ToolbarLogicalHeight));
                 if (titleWindowButtons != null)
                 {
-                    titleWindowButtons.Size = new Size(gz(132), gz(36));
+                    titleWindowButtons.Size = new Size(Metric(132), Metric(36));
                     for (var i = 0; i < titleWindowButtons.Controls.Count; i++)
                     {
                         var button = titleWindowButtons.Controls[i];
-                        button.Size = new Size(gz(42), gz(36));
+                        button.Size = new Size(Metric(42), Metric(36));
                         // Buttons sit 42 logical pixels apart in child order, at -1 so they touch
                         // the top edge.
-                        button.Location = new Point(gz(42 * i), -gz(1));
+                        button.Location = new Point(Metric(42 * i), -Metric(1));
                     }
                     LayoutTitleBarButtons(TitleBar);
                 }
                 if (titleText != null)
                 {
-                    titleText.Location = new Point(gz(30), gz(6));
+                    titleText.Location = new Point(Metric(30), Metric(6));
                     // The title label is sized to its measured text, so the subtitle can follow
                     // directly after it.
                     Size titleSize = TextRenderer.MeasureText(
                         titleText.Text, titleText.Font, Size.Empty, TextFormatFlags.NoPadding);
-                    titleText.Size = new Size(titleSize.Width + gz(4), gz(30));
+                    titleText.Size = new Size(titleSize.Width + Metric(4), Metric(30));
                 }
                 if (titleSubtitle != null)
                 {
-                    int subtitleX = titleText == null ? gz(154) : titleText.Right + gz(8);
-                    titleSubtitle.Location = new Point(subtitleX, gz(6));
-                    titleSubtitle.Size = new Size(gz(240), gz(30));
+                    int subtitleX = titleText == null ? Metric(154) : titleText.Right + Metric(8);
+                    titleSubtitle.Location = new Point(subtitleX, Metric(6));
+                    titleSubtitle.Size = new Size(Metric(240), Metric(30));
                 }
                 if (brandMark != null)
                 {
-                    brandMark.Location = new Point(gz(4), gz(10));
-                    brandMark.Size = new Size(gz(20), gz(26));
+                    brandMark.Location = new Point(Metric(4), Metric(10));
+                    brandMark.Size = new Size(Metric(20), Metric(26));
                 }
-                mainWorkspaceSplit.SplitterWidth = gz(7);
-                centerRightSplit.SplitterWidth = gz(7);
-                workspaceHost.Padding = new Padding(gz(5), gz(4), gz(5), gz(4));
-                statusHost.RowStyles[0].Height = gz(30);
-                statusHost.RowStyles[1].Height = gz(18);
-                statusHost.ColumnStyles[0].Width = gz(30);
-                statusHost.ColumnStyles[1].Width = gz(480);
-                statusHost.ColumnStyles[3].Width = gz(480);
-                statusHost.ColumnStyles[4].Width = gz(110);
-                progress.MinimumSize = new Size(gz(120), gz(12));
+                mainWorkspaceSplit.SplitterWidth = Metric(7);
+                centerRightSplit.SplitterWidth = Metric(7);
+                workspaceHost.Padding = new Padding(Metric(5), Metric(4), Metric(5), Metric(4));
+                statusHost.RowStyles[0].Height = Metric(30);
+                statusHost.RowStyles[1].Height = Metric(18);
+                statusHost.ColumnStyles[0].Width = Metric(30);
+                statusHost.ColumnStyles[1].Width = Metric(480);
+                statusHost.ColumnStyles[3].Width = Metric(480);
+                statusHost.ColumnStyles[4].Width = Metric(110);
+                progress.MinimumSize = new Size(Metric(120), Metric(12));
                 // Only status hosts made by CreateCenteredStatusHost carry an int Tag. Other
                 // children are skipped.
                 foreach (Control control in statusHost.Controls)
                 {
                     var host = control as TableLayoutPanel;
                     if (host != null && host.Tag is int logicalContentHeight)
-                        host.RowStyles[1].Height = gz(logicalContentHeight);
+                        host.RowStyles[1].Height = Metric(logicalContentHeight);
                 }
             }
             finally
@@ -1346,7 +1346,7 @@ namespace Lumetra_workspace
         /// <summary>
         /// Converts a logical pixel size to device pixels for this control's current DPI.
         /// </summary>
-        private int gz(int logical)
+        private int Metric(int logical)
         {
             return LumetraDpiMetrics.Scale(this, logical);
         }
