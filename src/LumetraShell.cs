@@ -596,9 +596,8 @@ namespace Lumetra_workspace
                 Anchor = AnchorStyles.Top | AnchorStyles.Right
             };
             var minimizeButton = CreateWindowButton("—", (s, e) => MinimizeRequested?.Invoke(this, EventArgs.Empty));
-            var maxButton = CreateWindowButton("□",
+            maximizeButton = CreateWindowButton("□",
                 (s, e) => MaximizeRequested?.Invoke(this, EventArgs.Empty));
-            maximizeButton = maxButton;
             var closeButton = CreateWindowButton("×", (s, e) => CloseRequested?.Invoke(this, EventArgs.Empty));
             minimizeButton.Location = new Point(0, -1);
             maximizeButton.Location = new Point(42, -1);
