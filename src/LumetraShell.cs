@@ -963,24 +963,24 @@ namespace Lumetra_workspace
             centerRightSplit.Panel1MinSize = 0;
             centerRightSplit.Panel2MinSize = 0;
 
-            int desiredCenter = LumetraDpiMetrics.Scale(mainWorkspaceSplit, 300);
-            int maximumCenter = mainWorkspaceSplit.Width -
+            int desiredSidebar = LumetraDpiMetrics.Scale(mainWorkspaceSplit, 300);
+            int maximumSidebar = mainWorkspaceSplit.Width -
                 mainWorkspaceSplit.SplitterWidth - rightPaneMinimum;
             // The left pane asks for 300 logical px but is capped so the right pane keeps its
             // minimum.
-            mainWorkspaceSplit.SplitterDistance = Math.Min(maximumCenter, desiredCenter);
+            mainWorkspaceSplit.SplitterDistance = Math.Min(maximumSidebar, desiredSidebar);
 
             // The result pane gets one third of the inner width. It is at least its minimum and at
-            // most 590 logical px. The graph pane takes the rest, but no less than its own
+            // most 590 logical px. The image pane takes the rest, but no less than its own
             // minimum.
-            int utilityWidth = Math.Min(
+            int resultWidth = Math.Min(
                 LumetraDpiMetrics.Scale(centerRightSplit, 590),
                 Math.Max(resultMinimum, centerRightSplit.Width / 3));
-            int maximumGraph = centerRightSplit.Width -
+            int maximumCenter = centerRightSplit.Width -
                 centerRightSplit.SplitterWidth - resultMinimum;
-            centerRightSplit.SplitterDistance = Math.Min(maximumGraph,
+            centerRightSplit.SplitterDistance = Math.Min(maximumCenter,
                 Math.Max(centerMinimum,
-                    centerRightSplit.Width - centerRightSplit.SplitterWidth - utilityWidth));
+                    centerRightSplit.Width - centerRightSplit.SplitterWidth - resultWidth));
 
             mainWorkspaceSplit.Panel1MinSize = sidebarMinimum;
             mainWorkspaceSplit.Panel2MinSize = rightPaneMinimum;
