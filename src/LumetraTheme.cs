@@ -1,11 +1,6 @@
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 
-using Lumetra_workspace.Diagnostics;
 namespace Lumetra_workspace
 {
     /// <summary>

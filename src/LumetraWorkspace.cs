@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
-using Lumetra_workspace;
-
 namespace Lumetra_workspace
 {
     /// <summary>
