@@ -81,7 +81,7 @@ namespace Lumetra_workspace
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, this.Width - 1), Math.Max(1, this.Height - 1)),
                 LumetraDpiMetrics.Scale(this, 7)))
-            using (Pen pen = new Pen(LumetraTheme.Border, this.DeviceDpi / 96f))
+            using (Pen pen = new Pen(LumetraTheme.Border, this.DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi))
             {
                 e.Graphics.DrawPath(pen, path);
             }

@@ -120,7 +120,7 @@ namespace Lumetra_workspace
                 border = Color.FromArgb(90, border);
                 text = Color.FromArgb(140, LumetraTheme.MutedText);
             }
-            float penWidth = Math.Max(1f, DeviceDpi / 96f);
+            float penWidth = Math.Max(1f, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi);
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Math.Max(1, Width - 1), Math.Max(1, Height - 1)),
                 LumetraDpiMetrics.Scale(this, cornerRadius)))
@@ -173,7 +173,7 @@ namespace Lumetra_workspace
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(
                 new Rectangle(0, 0, Width - 1, Height - 1), LumetraDpiMetrics.Scale(this, 7)))
-            using (Pen outline = new Pen(LumetraTheme.Border, DeviceDpi / 96f))
+            using (Pen outline = new Pen(LumetraTheme.Border, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi))
             {
                 e.Graphics.DrawPath(outline, path);
             }

@@ -754,7 +754,7 @@ namespace Lumetra_workspace
             base.OnPaint(e);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             if (Width < Metric(140) || Height < Metric(120)) return;
-            float dpi = LumetraDpiMetrics.GetDeviceDpi(this) / 96f;
+            float dpi = LumetraDpiMetrics.GetDeviceDpi(this) / (float)LumetraDpiMetrics.LogicalDpi;
             int legendWidth = LumetraLegendRenderer.GetReservedWidth(Width, dpi);
             // The a*b* plane is square; the L* scale takes a narrow column to its right.
             int side = Math.Max(Metric(80), Math.Min(Width - Metric(96) - legendWidth, Height - Metric(50)));

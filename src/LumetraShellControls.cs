@@ -64,7 +64,7 @@ namespace Lumetra_workspace
             else if (hovered) fill = close ? Color.FromArgb(196, 43, 28) : LumetraTheme.Hover;
             e.Graphics.Clear(fill);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             float size = 10f * scale;
             float left = (Width - size) / 2f;
             float top = (Height - size) / 2f;
@@ -153,7 +153,7 @@ namespace Lumetra_workspace
             Graphics graphics = pevent.Graphics;
             graphics.Clear(BackColor);
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             Rectangle face = Rectangle.Inflate(ClientRectangle, -(int)Math.Round(1f * scale), -(int)Math.Round(3f * scale));
             Color text = Enabled ? ForeColor : Color.FromArgb(120, LumetraTheme.MutedText);
             Color icon = Enabled ? LumetraTheme.AccentLight : Color.FromArgb(110, LumetraTheme.MutedText);
@@ -322,7 +322,7 @@ namespace Lumetra_workspace
         {
             e.Graphics.Clear(BackColor);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
-            float scale = DeviceDpi / 96f;
+            float scale = DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi;
             float centerX = Width / 2f;
             float centerY = Height / 2f;
             float glow = 9f * scale;
@@ -368,7 +368,7 @@ namespace Lumetra_workspace
             Rectangle track = new Rectangle(0, (Height - trackHeight) / 2, Width - 1, trackHeight);
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(track, trackHeight / 2))
             using (SolidBrush fill = new SolidBrush(LumetraTheme.Titlebar))
-            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, DeviceDpi / 96f)))
+            using (Pen outline = new Pen(LumetraTheme.Border, Math.Max(1f, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi)))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(outline, path);

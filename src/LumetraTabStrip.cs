@@ -203,7 +203,7 @@ namespace Lumetra_workspace
                 // indices in tabBounds match TabPages.
                 tabBounds.Add(bounds);
             }
-            using (Pen separator = new Pen(LumetraTheme.Border, DeviceDpi / 96f)) e.Graphics.DrawLine(separator, 0, Height - 1, Width, Height - 1);
+            using (Pen separator = new Pen(LumetraTheme.Border, DeviceDpi / (float)LumetraDpiMetrics.LogicalDpi)) e.Graphics.DrawLine(separator, 0, Height - 1, Width, Height - 1);
             for (int i = 0; i < target.TabPages.Count && i < tabBounds.Count; i++)
             {
                 Rectangle bounds = tabBounds[i];
@@ -229,7 +229,7 @@ namespace Lumetra_workspace
             Color text = enabled ? LumetraTheme.Text : Color.FromArgb(105, LumetraTheme.MutedText);
             using (GraphicsPath path = CreateTopRoundedPath(bounds, Metric(6)))
             using (SolidBrush fill = new SolidBrush(background))
-            using (Pen outline = new Pen(border, (selected ? 1.2f : 1f) * DeviceDpi / 96f))
+            using (Pen outline = new Pen(border, (selected ? 1.2f : 1f) * DeviceDpi / LumetraDpiMetrics.LogicalDpi))
             {
                 graphics.FillPath(fill, path);
                 graphics.DrawPath(outline, path);
@@ -238,7 +238,7 @@ namespace Lumetra_workspace
             {
                 // Paints over the bottom separator under the selected tab so it appears joined to
                 // the page below.
-                using (Pen erase = new Pen(background, 2f * DeviceDpi / 96f)) graphics.DrawLine(erase, bounds.Left + 1, Height - 1, bounds.Right - 1, Height - 1);
+                using (Pen erase = new Pen(background, 2f * DeviceDpi / LumetraDpiMetrics.LogicalDpi)) graphics.DrawLine(erase, bounds.Left + 1, Height - 1, bounds.Right - 1, Height - 1);
             }
             TextRenderer.DrawText(graphics, page.Text, Font, bounds, text, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }

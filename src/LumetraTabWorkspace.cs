@@ -132,7 +132,7 @@ namespace Lumetra_workspace
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (GraphicsPath path = LumetraRoundedShapes.CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), LumetraDpiMetrics.Scale(this, 7)))
             using (SolidBrush fill = new SolidBrush(LumetraTheme.Panel))
-            using (Pen outline = new Pen(LumetraTheme.Border, 1.1f * DeviceDpi / 96f))
+            using (Pen outline = new Pen(LumetraTheme.Border, 1.1f * DeviceDpi / LumetraDpiMetrics.LogicalDpi))
             {
                 e.Graphics.FillPath(fill, path);
                 e.Graphics.DrawPath(outline, path);
