@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using Lumetra_workspace.Utilities;
 using Lumetra_workspace.Workflows;
 
 namespace Lumetra_workspace

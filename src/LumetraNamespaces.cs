@@ -1,8 +1,4 @@
-// Namespaces imported by using directives in the form, ROI and calibration files; they declare no types.
+// Namespace imported by using directives in the form, ROI and licence files; it declares no types.
 namespace Lumetra_workspace.Diagnostics
-{
-}
-
-namespace Lumetra_workspace.Utilities
 {
 }
